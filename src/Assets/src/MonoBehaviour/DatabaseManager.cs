@@ -8,7 +8,7 @@ public class DatabaseManager : MonoBehaviour
 {
     public static DatabaseManager Instance { get; private set; }
 
-    private const string BaseUrl = "https://game-api.example/skaffacity/api/";
+    [SerializeField] private string BaseUrl = "https://game-api.example/skaffacity/api/";
 
     void Awake()
     {

@@ -1,0 +1,14 @@
+using System.Net;
+using System.Net.Sockets;
+
+static class FreePort
+{
+    public static int Tcp()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+}
