@@ -11,4 +11,10 @@ static class FreePort
         l.Stop();
         return port;
     }
+
+    public static int Udp()
+    {
+        using var u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        return ((IPEndPoint)u.Client.LocalEndPoint).Port;
+    }
 }

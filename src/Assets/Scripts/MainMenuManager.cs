@@ -61,6 +61,9 @@ public class MainMenuManager : MonoBehaviour
     [Header("Scene Management")]
     public string gameSceneName = "GameScene";
 
+    [Header("Server List")]
+    public string serverListUrl = "https://api.gameservers.example/api/v1/servers/discover";
+
     private string currentUsername = "";
     private string currentPlayerId = "";
     private bool isLoggedIn = false;
@@ -639,7 +642,7 @@ public class MainMenuManager : MonoBehaviour
 
     private IEnumerator RequestServerListCoroutine()
     {
-        string url = "https://api.gameservers.example/api/v1/servers/discover";
+        string url = serverListUrl;
 
         using (UnityWebRequest req = UnityWebRequest.Get(url))
         {
