@@ -115,7 +115,8 @@ public static class Scenes
         sceneManager.loadingProgressBar = loading.progressBar;
         sceneManager.loadingStatusText = loading.statusText;
 
-        var gsm = Add<GameServerManager>("GameServerManager");
+        // On the NetworkManager object, which lives on across scenes, so the game server connection stays.
+        var gsm = s.network.gameObject.AddComponent<GameServerManager>();
         Set(gsm, "masterServerUrl", backend.ToString().TrimEnd('/'));
         Set(gsm, "udpGameClient", s.udp);
         var list = Add<ServerListUI>("ServerListUI", canvas);
@@ -134,7 +135,7 @@ public static class Scenes
         s.gameManager.gameObject.SetActive(false);
         var canvas = Obj("Canvas").transform;
         var scene = Add<GameScenePrefab>("GameScenePrefab");
-        scene.serverUrl = "https://" + backend.Host + ":" + backend.Port;
+        scene.serverUrl = backend.ToString().TrimEnd('/');
         scene.gameManagerObject = s.gameManager.gameObject;
 
         var spawn1 = Obj("SpawnPoint1");

@@ -5,7 +5,7 @@ using System.Net;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
-var builder = WebApplication.CreateBuilder(args);
+var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
 var app = builder.Build();
 var config = app.Configuration;
 var store = new Store(config.GetValue("StartingSkaff", 1000L), config["TokenSecret"] ?? "skaffacity-dev-secret");

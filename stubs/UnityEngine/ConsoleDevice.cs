@@ -31,7 +31,8 @@ namespace UnityEngine
 
         static void RunPending()
         {
-            while (Engine.clock.Elapsed.TotalSeconds >= resumeAt && !Engine.QuitRequested && lines.TryTake(out var line))
+            // Between frames: the first command waits until the first frame (its Start messages) has run.
+            while (Time.frameCount > 0 && Engine.clock.Elapsed.TotalSeconds >= resumeAt && !Engine.QuitRequested && lines.TryTake(out var line))
             {
                 try { Execute(line.Trim()); }
                 catch (Exception e) { Console.WriteLine("! " + (e.InnerException ?? e).Message); }

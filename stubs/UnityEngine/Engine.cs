@@ -115,7 +115,8 @@ namespace UnityEngine
                         if (c is MonoBehaviour b && b.enabled && !b.destroyed) list.Add(b);
             return list.OrderBy(ExecutionOrder).ToList();
         }
-        static bool Alive(MonoBehaviour b) => !b.destroyed && b.enabled && b.gameObject.activeInHierarchy;
+        static bool Alive(MonoBehaviour b) => !b.destroyed && b.enabled && b.gameObject.activeInHierarchy && !DestroyPending(b.gameObject);
+        static bool DestroyPending(GameObject go) => pendingDestroys.Any(p => p.at <= Time.time && (p.obj == go || p.obj == go.transform.root.gameObject));
         static int ExecutionOrder(Component c) => c.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
 
         internal static Component AttachNew(GameObject go, Type type)

@@ -111,6 +111,19 @@ public class NetworkSyncManager : MonoBehaviour
     
     private void OnWorldUpdateReceived(List<RemotePlayer> players)
     {
+        HashSet<string> activePlayerIds = new HashSet<string>();
+        foreach (var player in players)
+        {
+            activePlayerIds.Add(player.playerId);
+            ProcessPlayerData(player.playerId, new Dictionary<string, object>
+            {
+                { "position", JsonConvert.SerializeObject(new[] { player.position.x, player.position.y, player.position.z }) },
+                { "rotation", JsonConvert.SerializeObject(new[] { player.rotation.x, player.rotation.y, player.rotation.z }) },
+                { "username", player.username }
+            });
+        }
+        CleanupInactivePlayers(activePlayerIds);
+        lastSyncTime = Time.time;
     }
     
     private void HandlePlayersResponse(bool success, string response)

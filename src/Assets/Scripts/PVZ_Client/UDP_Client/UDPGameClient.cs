@@ -117,13 +117,19 @@ public class UDPGameClient : MonoBehaviour
 
     public void ConnectToServer(string serverAddress, int serverPort)
     {
-        if (isConnecting || isConnected)
+        if ((isConnecting || isConnected) && playerId == GameManager.GetCurrentPlayerId())
         {
             LogMessage("Al verbonden of bezig met verbinden");
             return;
         }
+        // Verbonden als een andere speler (van vóór de login): opnieuw verbinden
+        StopAllCoroutines();
+        if (isConnecting || isConnected) Disconnect();
+        isConnecting = false;
         gameServerAddress = serverAddress;
         gameServerPort = serverPort;
+        playerId = GameManager.GetCurrentPlayerId();
+        playerUsername = GameManager.GetPlayerUsername();
         StartCoroutine(ConnectToServerCoroutine());
     }
 
@@ -132,7 +138,7 @@ public class UDPGameClient : MonoBehaviour
         isConnecting = true;
         LogMessage($"Verbinding maken met game server: {gameServerAddress}:{gameServerPort}");
 
-        udpClient = new UdpClient();
+        udpClient = new UdpClient(0);
 
         // Hostname resolve
         string resolvedHost = ResolveHostname(gameServerAddress);
@@ -314,7 +320,7 @@ public class UDPGameClient : MonoBehaviour
     private void HandlePlayerLeft(GamePacket packet)
     {
         if (packet.data == null) return;
-        string leftPlayerId = packet.data.ContainsKey("playerId") ? packet.data["playerId"].ToString() : "";
+        string leftPlayerId = packet.data.ContainsKey("playerId") ? packet.data["playerId"].ToString() : packet.playerId ?? "";
 
         if (remotePlayers.ContainsKey(leftPlayerId))
         {

@@ -162,7 +162,9 @@ public class NetworkManager : MonoBehaviour
 
         List<string> candidates = new List<string>();
 
-        string primaryUrl = serverAddress + effectiveHealth;
+        bool primaryHttps = serverAddress.StartsWith("https://", StringComparison.OrdinalIgnoreCase);
+        bool primaryOmitPort = (primaryHttps && serverPort == 443) || (!primaryHttps && serverPort == 80);
+        string primaryUrl = primaryOmitPort ? serverAddress + effectiveHealth : $"{serverAddress}:{serverPort}{effectiveHealth}";
         candidates.Add(primaryUrl);
 
         if (fallbackToHTTP && serverAddress.StartsWith("https://", StringComparison.OrdinalIgnoreCase))

@@ -20,6 +20,7 @@ public class SkaffaCityServer : MonoBehaviour
     [SerializeField] private int serverPort = 7001;
     [SerializeField] private string serverId = "";
     [SerializeField] private string masterServerUrl = "http://master.example:25566";
+    [SerializeField] private string serverIp = "203.0.113.10"; // Your server IP
     [SerializeField] private float tickRate = 30f;
     [SerializeField] private bool headlessMode = true;
     [SerializeField] private bool allowInsecureConnections = true;
@@ -103,6 +104,10 @@ public class SkaffaCityServer : MonoBehaviour
                 case "-masterServer":
                     masterServerUrl = args[i + 1];
                     break;
+                    
+                case "-ip":
+                    serverIp = args[i + 1];
+                    break;
             }
         }
         
@@ -126,6 +131,9 @@ public class SkaffaCityServer : MonoBehaviour
             
         if (string.IsNullOrEmpty(masterServerUrl))
             masterServerUrl = System.Environment.GetEnvironmentVariable("MASTER_SERVER_URL") ?? "http://master.example:25566";
+            
+        if (serverIp == "203.0.113.10") // Only override if still default
+            serverIp = System.Environment.GetEnvironmentVariable("SERVER_IP") ?? serverIp;
     LogMessage($"� Basic configuration: Port={serverPort}, ServerID={serverId}");
     LogMessage($"🌐 Master Server: {masterServerUrl}");
     }
@@ -255,7 +263,7 @@ public class SkaffaCityServer : MonoBehaviour
         {
             id = serverId,
             name = $"SkaffaCity Server #{serverPort}", // Include port number in name
-            ipAddress = "203.0.113.10", // Your server IP
+            ipAddress = serverIp, // Your server IP
             port = serverPort,
             maxPlayers = maxPlayers,
             gameMode = gameMode,
@@ -537,13 +545,14 @@ public class SkaffaCityServer : MonoBehaviour
             }
         });
         
-        // Notify other players
-        BroadcastToOthers(playerId, new GamePacket
+        // Notify all players (the joiner learns it is connected)
+        BroadcastToAll(new GamePacket
         {
             type = "PLAYER_JOINED",
             playerId = playerId,
             data = new Dictionary<string, object>
             {
+                ["id"] = playerId,
                 ["username"] = username,
                 ["position"] = new { x = serverPlayer.position.x, y = serverPlayer.position.y, z = serverPlayer.position.z }
             }
@@ -564,7 +573,7 @@ public class SkaffaCityServer : MonoBehaviour
         {
             if (packet.data.ContainsKey("position"))
             {
-                var posData = packet.data["position"] as Dictionary<string, object>;
+                var posData = packet.data["position"] as Newtonsoft.Json.Linq.JObject;
                 if (posData != null)
                 {
                     player.position = new Vector3(
@@ -577,7 +586,7 @@ public class SkaffaCityServer : MonoBehaviour
             
             if (packet.data.ContainsKey("rotation"))
             {
-                var rotData = packet.data["rotation"] as Dictionary<string, object>;
+                var rotData = packet.data["rotation"] as Newtonsoft.Json.Linq.JObject;
                 if (rotData != null)
                 {
                     player.rotation = new Vector3(
@@ -685,7 +694,7 @@ public class SkaffaCityServer : MonoBehaviour
             timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
             players = connectedPlayers.Values.Select(p => new 
             {
-                id = p.playerId,
+                playerId = p.playerId,
                 username = p.username,
                 position = new { x = p.position.x, y = p.position.y, z = p.position.z },
                 rotation = new { x = p.rotation.x, y = p.rotation.y, z = p.rotation.z }

@@ -18,6 +18,12 @@ public class ServerListUI : MonoBehaviour
         {
             gameServerManager = FindObjectOfType<GameServerManager>();
         }
+        GameServerManager.OnServersUpdated += OnServersUpdated;
+    }
+    
+    void OnDestroy()
+    {
+        GameServerManager.OnServersUpdated -= OnServersUpdated;
     }
     
     // Callback voor wanneer nieuwe server-lijst ontvangen is
