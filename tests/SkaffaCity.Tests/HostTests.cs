@@ -18,7 +18,7 @@ public class HostTests : World
     }
 
     [Fact]
-    public void Master_mode_answers_a_server_list_request_with_the_registered_servers()
+    public void J3_master_mode_answers_the_server_list_and_a_join()
     {
         using var backend = Running.Backend();
         new HttpClient().PostAsync(backend.Url + "/api/v1/servers/register", new StringContent(
@@ -35,6 +35,11 @@ public class HostTests : World
         string json = Encoding.UTF8.GetString(reply.Result.Buffer);
         Assert.Contains("\"type\":\"SERVER_LIST\"", json);
         Assert.Contains("\"port\":7777", json);
+
+        udp.Send(Encoding.UTF8.GetBytes("{\"type\":\"PLAYER_JOIN\",\"playerId\":\"p9\"}"), new IPEndPoint(IPAddress.Loopback, port));
+        reply = udp.ReceiveAsync();
+        Until(() => reply.IsCompleted, what: "PLAYER_JOINED");
+        Assert.Contains("\"type\":\"PLAYER_JOINED\",\"playerId\":\"p9\"", Encoding.UTF8.GetString(reply.Result.Buffer));
     }
 
     [Fact]
