@@ -179,6 +179,8 @@ public class GameManager : MonoBehaviour
     {
         if (string.IsNullOrEmpty(AuthToken))
             return;
+        NetworkManager.Instance.SetAuthToken(AuthToken);
+        SkaffaCityNetworkManager.Instance.GetUserProfile(OnTokenValidated);
     }
     
     private void OnTokenValidated(bool isValid, string response)

@@ -84,7 +84,7 @@ namespace UnityEngine
                 ?? throw new ArgumentException($"'{objectName}' has no {names[0]}");
             string[] args = parts.Length > 1 ? parts[1].Split(' ', StringSplitOptions.RemoveEmptyEntries) : new string[0];
             var type = component.GetType();
-            var method = type.GetMethods(BindingFlags.Public | BindingFlags.Instance).FirstOrDefault(m => m.Name == names[1] && m.GetParameters().Length == args.Length)
+            var method = type.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static).FirstOrDefault(m => m.Name == names[1] && m.GetParameters().Length == args.Length)
                 ?? type.GetMethods(BindingFlags.Public | BindingFlags.Instance).FirstOrDefault(m => m.Name == names[1]
                     && m.GetParameters().Count(p => !p.HasDefaultValue) <= args.Length && m.GetParameters().Length >= args.Length);
             object result;

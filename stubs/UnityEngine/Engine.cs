@@ -50,6 +50,8 @@ namespace UnityEngine
             var behaviours = LiveBehaviours();
             foreach (var b in behaviours)
                 if (!b.started && Alive(b)) { b.started = true; Send(b, "Start"); }
+            // The player window has focus when it starts.
+            if (Time.frameCount == 1) foreach (var b in behaviours) if (Alive(b)) Send(b, "OnApplicationFocus", true);
             foreach (var b in behaviours) if (b.started && Alive(b)) Send(b, "Update");
             RunInvokes();
             Coroutines.Tick();

@@ -78,21 +78,32 @@ namespace UnityEngine
             => Application.isBatchMode ? Rendering.GraphicsDeviceType.Null : Rendering.GraphicsDeviceType.OpenGLCore;
     }
 
+    /// <summary>The window; like the Unity player, it keeps its resolution and mode in the prefs across runs.</summary>
     public static class Screen
     {
-        public static int width { get; private set; } = 1920;
-        public static int height { get; private set; } = 1080;
-        public static bool fullScreen { get; set; } = true;
-        public static void SetResolution(int w, int h, bool full) { width = w; height = h; fullScreen = full; }
+        public static int width => PlayerPrefs.GetInt("Screenmanager Resolution Width", 1920);
+        public static int height => PlayerPrefs.GetInt("Screenmanager Resolution Height", 1080);
+        public static bool fullScreen
+        {
+            get => PlayerPrefs.GetInt("Screenmanager Fullscreen mode", 1) == 1;
+            set { PlayerPrefs.SetInt("Screenmanager Fullscreen mode", value ? 1 : 0); PlayerPrefs.Save(); }
+        }
+        public static void SetResolution(int w, int h, bool full)
+        {
+            PlayerPrefs.SetInt("Screenmanager Resolution Width", w);
+            PlayerPrefs.SetInt("Screenmanager Resolution Height", h);
+            fullScreen = full;
+        }
     }
 
+    /// <summary>Quality levels; like the Unity player, the chosen level is kept in the prefs.</summary>
     public static class QualitySettings
     {
-        static int level = 3;
         public static string[] names => new[] { "Very Low", "Low", "Medium", "High", "Very High", "Ultra" };
         public static int vSyncCount { get; set; } = 1;
-        public static int GetQualityLevel() => level;
-        public static void SetQualityLevel(int index, bool applyExpensiveChanges = true) => level = Mathf.Clamp(index, 0, names.Length - 1);
+        public static int GetQualityLevel() => PlayerPrefs.GetInt("UnityGraphicsQuality", 3);
+        public static void SetQualityLevel(int index, bool applyExpensiveChanges = true)
+            => PlayerPrefs.SetInt("UnityGraphicsQuality", Mathf.Clamp(index, 0, names.Length - 1));
     }
 
     public enum CursorLockMode { None, Locked, Confined }
