@@ -172,6 +172,8 @@ public static class Scenes
         weapon.tpsController = tps;
         player.AddComponent<Inventory>();
         scene.playerController = tps;
+        var remote = RemotePlayerPrefab();
+        player.AddComponent<PlayerSyncManager>().playerModelPrefab = remote;
 
         var cameraObject = Obj("Main Camera");
         cameraObject.tag = "MainCamera";
@@ -182,7 +184,6 @@ public static class Scenes
         scene.backgroundMusicSource = Add<AudioSource>("BackgroundMusic");
         scene.sfxAudioSource = Add<AudioSource>("SFX");
 
-        var remote = RemotePlayerPrefab();
         var target = Obj("TargetPlayer");
         target.transform.position = new Vector3(0, 0, 12);
         var targetBody = target.AddComponent<SkaffaTPSController>();
@@ -266,6 +267,12 @@ public static class Scenes
         Set(demo, "factionDropdown", Add<TMP_Dropdown>("factionDropdown", game));
         Set(demo, "joinFactionButton", Button("joinFactionButton", game, "Word lid"));
         Add<SkaffaNetworkManager>("SkaffaNetworkManager");
+        var player = Obj("Player");
+        player.AddComponent<CharacterController>().center = new Vector3(0, 1, 0);
+        player.AddComponent<SkaffaTPSController>().enableDevAutoAuth = false;
+        var cameraObject = Obj("Main Camera");
+        cameraObject.tag = "MainCamera";
+        cameraObject.AddComponent<Camera>();
     }
 
     static void NetworkExampleScene(Uri backend)
@@ -330,11 +337,12 @@ public static class Scenes
     static GameObject RemotePlayerPrefab()
     {
         var remote = Prefab("RemotePlayer");
-        var model = Obj("Model", remote.transform);
-        Obj("Body", model.transform).AddComponent<Renderer>().tag = "FactionColored";
-        Obj("Name", remote.transform).AddComponent<TextMesh>();
-        var bar = Obj("HealthBar", remote.transform);
-        Obj("Fill", bar.transform).AddComponent<Renderer>();
+        var visuals = remote.AddComponent<NetworkPlayer>();
+        visuals.playerModel = Obj("Model", remote.transform);
+        Obj("Body", visuals.playerModel.transform).AddComponent<Renderer>().tag = "FactionColored";
+        visuals.usernameText = Obj("Name", remote.transform).AddComponent<TextMesh>();
+        visuals.healthBar = Obj("HealthBar", remote.transform);
+        Obj("Fill", visuals.healthBar.transform).AddComponent<Renderer>();
         return remote;
     }
 

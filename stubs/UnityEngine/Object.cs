@@ -105,7 +105,18 @@ namespace UnityEngine
         public T GetComponent<T>() => (T)(object)components.FirstOrDefault(c => c is T && !c.destroyed);
         public Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed);
         public T[] GetComponents<T>() => components.Where(c => c is T && !c.destroyed).Cast<T>().ToArray();
-        public T GetComponentInChildren<T>() => GetComponentsInChildren<T>().FirstOrDefault();
+        /// <summary>The object itself is always searched; its children only when active.</summary>
+        public T GetComponentInChildren<T>()
+        {
+            var own = GetComponent<T>();
+            if (own != null) return own;
+            foreach (Transform child in transform)
+            {
+                var found = child.gameObject.GetComponentsInChildren<T>().FirstOrDefault();
+                if (found != null) return found;
+            }
+            return default;
+        }
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {

@@ -5,7 +5,7 @@ using System.Text;
 public sealed class Running : IDisposable
 {
     static readonly List<Running> running = new List<Running>();
-    static readonly Lazy<string> shared = new Lazy<string>(() => Backend().Url);
+    static readonly Lazy<Running> shared = new Lazy<Running>(() => Backend());
     readonly Process process;
     readonly StringBuilder output = new StringBuilder();
     public string Url { get; private set; }
@@ -13,7 +13,25 @@ public sealed class Running : IDisposable
     static Running() => AppDomain.CurrentDomain.ProcessExit += (_, _) => { foreach (var p in running.ToArray()) p.Dispose(); };
 
     /// <summary>One backend stand-in for the whole test run (tests use their own user names).</summary>
-    public static string SharedBackend => shared.Value;
+    public static string SharedBackend => shared.Value.Url;
+    public static Running Shared => shared.Value;
+
+    /// <summary>Registers a user on a backend and returns the reply's token.</summary>
+    public static string Register(string backendUrl, string name, string password = "geheim1")
+    {
+        var reply = new HttpClient().PostAsync(backendUrl + "/api/v1/auth/register", new StringContent(
+            $"{{\"username\":\"{name}\",\"email\":\"{name}@example.com\",\"password\":\"{password}\"}}", Encoding.UTF8, "application/json")).Result;
+        return Newtonsoft.Json.Linq.JObject.Parse(reply.Content.ReadAsStringAsync().Result)["token"]?.ToString();
+    }
+
+    /// <summary>A JSON request with an optional Bearer token; the reply's body.</summary>
+    public static string Call(string method, string url, string json = null, string token = null)
+    {
+        var request = new HttpRequestMessage(new HttpMethod(method), url);
+        if (json != null) request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+        if (token != null) request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+        return new HttpClient().SendAsync(request).Result.Content.ReadAsStringAsync().Result;
+    }
 
     /// <summary>A backend stand-in of its own, with settings (for instance GameServer:MaxPlayers=2).</summary>
     public static Running Backend(params string[] settings)

@@ -110,7 +110,7 @@ public class MultiplayerTestManager : MonoBehaviour
         
         // Stel server URL in
         if (networkManager != null)
-            networkManager.serverAddress = serverUrlInput.text;
+            networkManager.SetServerUrl(serverUrlInput.text);
         
         // Login
         if (skaffaNetworkManager != null)

@@ -194,7 +194,7 @@ public class NetworkSyncManager : MonoBehaviour
                 playerObj.name = "NetworkPlayer_" + username + "_" + playerId;
                 
                 // Add components
-                NetworkPlayer networkPlayer = playerObj.AddComponent<NetworkPlayer>();
+                NetworkPlayer networkPlayer = playerObj.GetComponent<NetworkPlayer>() ?? playerObj.AddComponent<NetworkPlayer>();
                 networkPlayer.Initialize(playerId, username, factionId);
                 
                 // Set health

@@ -130,8 +130,8 @@ public class SkaffaTPSController : MonoBehaviour {
     // NETWORKING & STATE
     // ========================================================
     private string playerId;
-    public string PlayerId { get; set; }
-    public string FactionId { get; set; } = "default";
+    public string PlayerId { get => playerId; set => playerId = value; }
+    public string FactionId { get => factionId.ToString(); set => factionId = int.TryParse(value, out int id) ? id : factionId; }
     
     private Health healthComponent;
     private SkaffaCityNetworkManager networkManager;

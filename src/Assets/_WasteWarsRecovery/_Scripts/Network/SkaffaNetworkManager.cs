@@ -188,7 +188,7 @@ public class SkaffaNetworkManager : MonoBehaviour
     public class FactionsResponse
     {
         public string status;
-        public FactionsData data;
+        public List<FactionData> data;
     }
 
     [System.Serializable]
@@ -638,7 +638,7 @@ public class SkaffaNetworkManager : MonoBehaviour
                     if (factionsResponse.status == "success")
                     {
                         factions.Clear();
-                        foreach (var faction in factionsResponse.data.data)
+                        foreach (var faction in factionsResponse.data)
                         {
                             factions[faction.factionId] = faction;
                         }
@@ -672,7 +672,7 @@ public class SkaffaNetworkManager : MonoBehaviour
                         if (factionsResponse.status == "success")
                         {
                             factions.Clear();
-                            foreach (var faction in factionsResponse.data.data)
+                            foreach (var faction in factionsResponse.data)
                             {
                                 factions[faction.factionId] = faction;
                             }

@@ -212,7 +212,7 @@ public class PlayerSyncManager : MonoBehaviour
                 {
                     // Maak nieuwe speler
                     GameObject playerObj = Instantiate(playerModelPrefab, position, rotation);
-                    NetworkPlayer networkPlayer = playerObj.AddComponent<NetworkPlayer>();
+                    NetworkPlayer networkPlayer = playerObj.GetComponent<NetworkPlayer>() ?? playerObj.AddComponent<NetworkPlayer>();
                     networkPlayer.Initialize(
                         playerId,
                         playerData.ContainsKey("username") ? playerData["username"].ToString() : "Unnamed Player",
