@@ -127,7 +127,8 @@ namespace UnityEngine
 
     public static class JsonUtility
     {
-        public static T FromJson<T>(string json) => JsonConvert.DeserializeObject<T>(json);
+        /// <summary>Strings stay as written (no date conversion), as in Unity's JsonUtility.</summary>
+        public static T FromJson<T>(string json) => JsonConvert.DeserializeObject<T>(json, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
         public static string ToJson(object obj) => JsonConvert.SerializeObject(obj);
     }
 
