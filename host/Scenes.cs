@@ -175,11 +175,12 @@ public static class Scenes
         var remote = RemotePlayerPrefab();
         player.AddComponent<PlayerSyncManager>().playerModelPrefab = remote;
 
-        var cameraObject = Obj("Main Camera");
+        var cameraObject = Obj("mainCamera");
         cameraObject.tag = "MainCamera";
         cameraObject.transform.position = new Vector3(0, 2, -4);
         scene.mainCamera = cameraObject.AddComponent<Camera>();
-        cameraObject.AddComponent<CameraFollow>();
+        // SkaffaTPSController drives this camera; CameraFollow is there for GameScenePrefab to wire, switched off.
+        cameraObject.AddComponent<CameraFollow>().enabled = false;
         scene.mainDirectionalLight = Add<Light>("Directional Light");
         scene.backgroundMusicSource = Add<AudioSource>("BackgroundMusic");
         scene.sfxAudioSource = Add<AudioSource>("SFX");
@@ -190,6 +191,11 @@ public static class Scenes
         targetBody.enabled = false;
         targetBody.enableDevAutoAuth = false;
         targetBody.factionId = 3;
+        targetBody.PlayerId = "target";
+        targetBody.safeZoneMask = 1 << safeLayer;
+        var targetSpawn = Obj("TargetSpawnPoint");
+        targetSpawn.transform.position = target.transform.position;
+        targetBody.spawnPoints = new[] { targetSpawn.transform };
         var bodyBox = Add<BoxCollider>("Body", target.transform);
         bodyBox.transform.position = target.transform.position;
         bodyBox.center = new Vector3(0, 0.8f, 0);
@@ -270,7 +276,7 @@ public static class Scenes
         var player = Obj("Player");
         player.AddComponent<CharacterController>().center = new Vector3(0, 1, 0);
         player.AddComponent<SkaffaTPSController>().enableDevAutoAuth = false;
-        var cameraObject = Obj("Main Camera");
+        var cameraObject = Obj("mainCamera");
         cameraObject.tag = "MainCamera";
         cameraObject.AddComponent<Camera>();
     }
@@ -310,7 +316,7 @@ public static class Scenes
         playerPrefab.AddComponent<CharacterController>().center = new Vector3(0, 1, 0);
         playerPrefab.AddComponent<SkaffaTPSController>().enableDevAutoAuth = false;
         test.playerPrefab = playerPrefab;
-        var cameraObject = Obj("Main Camera");
+        var cameraObject = Obj("mainCamera");
         cameraObject.tag = "MainCamera";
         cameraObject.AddComponent<Camera>();
     }

@@ -145,7 +145,7 @@ public class PlayerWeapon : MonoBehaviour
         // Check for correct faction
         if (!string.IsNullOrEmpty(requiredFaction))
         {
-            string playerFaction = FactionManager.GetPlayerFaction(SystemInfo.deviceUniqueIdentifier);
+            string playerFaction = FactionManager.GetPlayerFaction(tpsController.GetPlayerId());
             if (playerFaction != requiredFaction)
             {
                 if (Input.GetMouseButtonDown(0) && audioSource != null && emptySound != null)
@@ -302,7 +302,7 @@ public class PlayerWeapon : MonoBehaviour
         if (targetPlayer != null)
         {
             // Deal damage to player
-            targetPlayer.ReceiveDamage(hitDamage, SystemInfo.deviceUniqueIdentifier);
+            targetPlayer.ReceiveDamage(hitDamage, tpsController.GetPlayerId());
             
             // Extra SKAFF reward for headshot
             if (isHeadshot)
@@ -322,7 +322,7 @@ public class PlayerWeapon : MonoBehaviour
 
             // Kans op extra SKAFF bij treffer op vijand
             string targetId = targetPlayer.GetPlayerId();
-            if (targetId != null && FactionManager.AreEnemies(SystemInfo.deviceUniqueIdentifier, targetId))
+            if (targetId != null && FactionManager.AreEnemies(tpsController.GetPlayerId(), targetId))
             {
                 if (Random.value < 0.25f)
                     EconomyManager.AddSKAFF(SystemInfo.deviceUniqueIdentifier, 1);

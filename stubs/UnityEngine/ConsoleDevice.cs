@@ -58,7 +58,10 @@ namespace UnityEngine
                 case "key": Input.Tap(Key(target)); break;
                 case "hold": Input.Press(Key(target)); break;
                 case "release": Input.Release(Key(target)); break;
-                case "axis": Input.SetAxis(target, Number(rest)); break;
+                case "axis": // the axis name may hold a space ("Mouse Y"): the value is the last word
+                    int cut = line.LastIndexOf(' ');
+                    Input.SetAxis(line.Substring(5, cut - 5).Trim(), Number(line.Substring(cut + 1)));
+                    break;
                 case "call": Call(target, rest); break;
                 case "show": Show(); break;
                 case "wait": resumeAt = Engine.clock.Elapsed.TotalSeconds + Number(target); break;

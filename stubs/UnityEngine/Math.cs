@@ -91,6 +91,8 @@ namespace UnityEngine
         }
         static float Wrap(double radians) { double d = radians * Mathf.Rad2Deg % 360; if (d < 0) d += 360; return (float)d; }
 
+        public static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
+
         public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
             a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
             a.w * b.y + a.y * b.w + a.z * b.x - a.x * b.z,

@@ -184,9 +184,21 @@ namespace UnityEngine
     {
         internal readonly List<Transform> children = new List<Transform>();
         private Transform parentTransform;
-        public Vector3 position;
-        public Quaternion rotation = Quaternion.identity;
+        public Vector3 localPosition;
+        public Quaternion localRotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
+
+        /// <summary>World position: children move with their parent.</summary>
+        public Vector3 position
+        {
+            get => parentTransform == null ? localPosition : parentTransform.position + parentTransform.rotation * localPosition;
+            set => localPosition = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * (value - parentTransform.position);
+        }
+        public Quaternion rotation
+        {
+            get => parentTransform == null ? localRotation : parentTransform.rotation * localRotation;
+            set => localRotation = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
+        }
 
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 forward => rotation * Vector3.forward;
@@ -201,9 +213,13 @@ namespace UnityEngine
             get => parentTransform;
             set
             {
+                Vector3 worldPosition = position;
+                Quaternion worldRotation = rotation;
                 parentTransform?.children.Remove(this);
                 parentTransform = value;
                 value?.children.Add(this);
+                position = worldPosition;
+                rotation = worldRotation;
             }
         }
         public void SetParent(Transform p) => parent = p;

@@ -28,7 +28,8 @@ namespace UnityEngine
         public bool enabled = true;
         internal bool Active => !destroyed && enabled && gameObject.activeInHierarchy;
         internal abstract bool Overlaps(Vector3 point, float radius);
-        /// <summary>Distance along a ray to this collider grown by <paramref name="radius"/>, or -1.</summary>
+        /// <summary>Distance along a ray to this collider grown by <paramref name="radius"/>, or -1
+        /// (also when the cast starts inside it: Unity's casts do not detect those).</summary>
         internal abstract float Cast(Vector3 origin, Vector3 dir, float radius, out Vector3 normal);
         internal abstract float Top { get; }
     }
@@ -45,7 +46,7 @@ namespace UnityEngine
             normal = Vector3.up;
             var oc = o - World;
             float rr = radius + r, b = Vector3.Dot(oc, d), c = oc.sqrMagnitude - rr * rr;
-            if (c <= 0) { normal = -d; return 0f; }
+            if (c <= 0) return -1f;
             float disc = b * b - c;
             if (disc < 0 || b > 0) return -1f;
             float t = -b - (float)Math.Sqrt(disc);
@@ -92,7 +93,7 @@ namespace UnityEngine
                 tFar = Math.Min(tFar, t2);
                 if (tNear > tFar || tFar < 0) return -1f;
             }
-            return Math.Max(tNear, 0f);
+            return tNear < 0 ? -1f : tNear;
         }
     }
 

@@ -7,14 +7,6 @@ public class GameSystemsTests : World
     static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>();
     static JObject Profile(string backend, string id) => JObject.Parse(Running.Call("GET", $"{backend}/skaffacity/api/profile.php?player_id={id}"));
 
-    /// <summary>The city scene started directly, after the player's dev login.</summary>
-    static string City(string backend)
-    {
-        Client(backend, "SkaffaCity");
-        Until(() => Log.Contains("Dev gebruiker en speler klaar"), what: "dev login");
-        return Find<SkaffaTPSController>().GetPlayerId();
-    }
-
     [Fact]
     public void J13_economy_changes_the_local_db_profile_and_answers_from_its_cache()
     {
