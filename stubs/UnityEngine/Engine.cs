@@ -29,7 +29,7 @@ namespace UnityEngine
         /// <summary>Empties the world: all objects destroyed, time at zero, PlayerPrefs and device id in <paramref name="dataFolder"/>.</summary>
         public static void Reset(string dataFolder)
         {
-            foreach (var go in Objects.ToArray()) DestroyNow(go, callMessages: false);
+            foreach (var go in Objects.ToArray()) DestroyNow(go);
             Objects.Clear();
             pendingDestroys.Clear();
             invokes.Clear();
