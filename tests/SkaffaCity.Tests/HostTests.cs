@@ -40,6 +40,8 @@ public class HostTests : World
         reply = udp.ReceiveAsync();
         Until(() => reply.IsCompleted, what: "PLAYER_JOINED");
         Assert.Contains("\"type\":\"PLAYER_JOINED\",\"playerId\":\"p9\"", Encoding.UTF8.GetString(reply.Result.Buffer));
+        udp.Send(Encoding.UTF8.GetBytes("{\"type\":\"PLAYER_LEFT\",\"playerId\":\"p9\"}"), new IPEndPoint(IPAddress.Loopback, port));
+        Until(() => Log.Contains("PLAYER_LEFT ontvangen"), what: "PLAYER_LEFT logged");
     }
 
     [Fact]
@@ -48,7 +50,7 @@ public class HostTests : World
         using var backend = Running.Backend();
         int port = FreePort.Udp();
         using var server = Running.Host($"server -batchmode -port {port} -masterurl {backend.Url}",
-            new Dictionary<string, string> { ["MASTER_SERVER_URL"] = backend.Url });
+            new Dictionary<string, string> { ["MASTER_SERVER_URL"] = backend.Url, ["SKAFFA_SERVER_PORT"] = port.ToString() });
         server.WaitForOutput($"UDP Server started on port {port}");
         backend.WaitForOutput("POST /api/v1/internal/servers/register -> 200");
         backend.WaitForOutput("POST /api/v1/servers/register -> 200");

@@ -1,3 +1,4 @@
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -6,7 +7,7 @@ public class MultiplayerTests : World
 {
     static Running DedicatedServer(Running backend, int port) => Running.Host(
         $"server -batchmode -port {port} -masterurl {backend.Url} -ip 127.0.0.1",
-        new Dictionary<string, string> { ["MASTER_SERVER_URL"] = backend.Url });
+        new Dictionary<string, string> { ["MASTER_SERVER_URL"] = backend.Url, ["SKAFFA_SERVER_PORT"] = port.ToString() });
 
     [Fact]
     public void J1_dedicated_server_takes_its_config_registers_heartbeats_times_out_idle_players_and_unregisters()
@@ -17,8 +18,8 @@ public class MultiplayerTests : World
         server.WaitForOutput("Max Players: 2");
         backend.WaitForOutput("POST /api/v1/servers/register -> 200");
         backend.WaitForOutput("POST /api/v1/internal/servers/register -> 200");
-        string discover = new HttpClient().GetStringAsync(backend.Url + "/api/v1/servers/discover").Result;
-        Assert.Contains($"\"ip\":\"127.0.0.1\",\"port\":{port}", discover);
+        var listed = JObject.Parse(new HttpClient().GetStringAsync(backend.Url + "/api/v1/servers/discover").Result)["servers"];
+        Assert.Equal($"127.0.0.1:{port}", (string)listed.Single()["ip"] + ":" + (int)listed.Single()["port"]);
 
         using var idle = new Peer(port, "idle");
         idle.Send("PLAYER_JOIN", new { username = "idle" });
