@@ -158,7 +158,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -204,8 +203,6 @@ namespace UnityEngine
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
         public Transform root => parentTransform == null ? this : parentTransform.root;
 
         public Transform parent
@@ -222,7 +219,6 @@ namespace UnityEngine
                 rotation = worldRotation;
             }
         }
-        public void SetParent(Transform p) => parent = p;
 
         public Transform Find(string n) => children.FirstOrDefault(c => c.gameObject.name == n);
         public void Rotate(float x, float y, float z) => rotation = rotation * Quaternion.Euler(x, y, z);

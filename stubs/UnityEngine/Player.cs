@@ -129,7 +129,6 @@ namespace UnityEngine
     {
         /// <summary>Strings stay as written (no date conversion), as in Unity's JsonUtility.</summary>
         public static T FromJson<T>(string json) => JsonConvert.DeserializeObject<T>(json, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
-        public static string ToJson(object obj) => JsonConvert.SerializeObject(obj);
     }
 
     public class AudioClip : Object { }

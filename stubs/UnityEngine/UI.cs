@@ -31,7 +31,7 @@ namespace UnityEngine.UI
 {
     public struct ColorBlock
     {
-        public Color normalColor, highlightedColor, pressedColor, disabledColor;
+        public Color normalColor;
     }
 
     public class Graphic : Behaviour

@@ -20,7 +20,6 @@ namespace UnityEngine.Networking
     public abstract class UploadHandler : IDisposable
     {
         internal byte[] payload;
-        public byte[] data => payload;
         public void Dispose() { }
     }
     public sealed class UploadHandlerRaw : UploadHandler
@@ -31,7 +30,6 @@ namespace UnityEngine.Networking
     public abstract class DownloadHandler : IDisposable
     {
         internal byte[] bytes;
-        public byte[] data => bytes;
         public string text => bytes == null ? "" : Encoding.UTF8.GetString(bytes);
         public void Dispose() { }
     }
@@ -40,7 +38,6 @@ namespace UnityEngine.Networking
     public sealed class UnityWebRequestAsyncOperation : AsyncOperation
     {
         internal Task task;
-        public UnityWebRequest webRequest { get; internal set; }
         public override bool isDone => task.IsCompleted;
         public override float progress => isDone ? 1f : 0f;
     }
@@ -81,7 +78,7 @@ namespace UnityEngine.Networking
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             Interlocked.Increment(ref pendingCount);
-            return new UnityWebRequestAsyncOperation { webRequest = this, task = Task.Run(SendAsync) };
+            return new UnityWebRequestAsyncOperation { task = Task.Run(SendAsync) };
         }
 
         /// <summary>Waits (bounded) for requests still in flight, so that a quitting program's last calls go out.</summary>
