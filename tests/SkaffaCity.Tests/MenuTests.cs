@@ -75,10 +75,13 @@ public class MenuTests : World
         Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
 
         GameManager.SetPlayerInfo("5", "carla");
+        PlayerPrefs.SetFloat("MasterVolume", 0.3f);
+        PlayerPrefs.SetInt("QualityLevel", 2);
         sceneManager.LoadGameScene();
         Until(() => Log.Contains("Finalizing... (100 %)"), what: "loading status");
         Until(() => Log.Contains("[GameScenePrefab] Game ready to play!"), what: "city set up");
         Assert.Equal("SkaffaCity", sceneManager.GetCurrentSceneName());
+        Assert.Equal((0.3f, 2), (AudioListener.volume, QualitySettings.GetQualityLevel()));
         var scene = UnityEngine.Object.FindObjectOfType<GameScenePrefab>();
         Assert.Same(scene.playerController.transform, scene.mainCamera.GetComponent<CameraFollow>().target);
         Assert.False(scene.shopUI.activeSelf);

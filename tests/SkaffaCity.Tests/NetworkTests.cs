@@ -55,10 +55,21 @@ public class NetworkTests : World
             string userId = Newtonsoft.Json.Linq.JObject.Parse(Running.Call("GET", backend.Url + "/api/v1/auth/me", token: nm.GetAuthToken()))["user"]["id"].ToString();
             Assert.Equal(userId, skaffa.GetCurrentUserId());
             Assert.Equal(userId, skaffa.GetCurrentPlayerId());
-            bool? balance = null;
-            skaffa.GetBalance((ok, r) => balance = ok && r.Contains("\"balance\":1000"));
-            Until(() => balance != null, what: "balance");
-            Assert.True(balance);
+            var results = new List<bool>();
+            Action<bool, string> done = (ok, r) => results.Add(ok);
+            skaffa.GetBalance((ok, r) => results.Add(ok && r.Contains("\"balance\":1000")));
+            skaffa.GetAllFactions(done);
+            skaffa.GetFactionRelations(done);
+            skaffa.JoinFaction(userId, 2, done);
+            skaffa.RegisterPlayer(userId, Vector3.one, Vector3.zero, 100, 2, name, done);
+            skaffa.UpdatePlayerAttributes(userId, 90, 2, done);
+            skaffa.GetPlayerById(userId, done);
+            skaffa.ReceiveReward(userId, 10, "test", done);
+            skaffa.TransferSkaff("system", 5, "test", done);
+            skaffa.GetUserProfile(done);
+            Until(() => results.Count == 10, what: "facade calls");
+            Assert.All(results, Assert.True);
+            Assert.Contains("\"balance\":1005", Running.Call("GET", backend.Url + "/api/v1/economy/balance", token: nm.GetAuthToken()));
 
             int replies = 0;
             nm.Put("/players/attributes", new { id = userId }, (ok, r) => replies++);
