@@ -22,13 +22,13 @@ class Kill { public int KillerId, VictimId, FactionId; public string Method; }
 class ShopItem { public int id, price, level_required, stock_quantity; public string name, description, category, item_type, icon_url = ""; public bool is_available = true; }
 class Transaction { public int id, player_id, item_id, quantity, price_per_unit, total_amount; public string transaction_type; public DateTime created_at = DateTime.UtcNow; public ShopItem item; }
 class MiningLocation { public int id, min_level_required, base_reward; public string name, resource_type, description; public float difficulty_multiplier; }
-class MiningSession { public int id, player_id, location_id; public string status = "active", item_rewards; public DateTime started_at = DateTime.UtcNow; public DateTime? completed_at; public int? skaff_reward, xp_reward; }
+class MiningSession { public int id, player_id, location_id; public string status = "active"; public DateTime started_at = DateTime.UtcNow; public DateTime? completed_at; public int? skaff_reward, xp_reward; }
 class GameServer
 {
     public readonly List<string> Ids = new(); public string Name, Ip, GameMode = "default", Region = "default", Status = "running";
     public int Port, CurrentPlayers, MaxPlayers; public DateTime LastHeartbeat = DateTime.UtcNow;
 }
-class Profile { public string playerId, username, lastOvenReset; public int factionId, health = 100, level = 1, xp; public long skaff; }
+class Profile { public string playerId, username, lastOvenReset; public int factionId, health = 100, level = 1, xp = 0; public long skaff; }
 
 /// <summary>Refused by a rule: the HTTP status and the message for the caller.</summary>
 class Refusal : Exception { public readonly int Status; public Refusal(int status, string message) : base(message) { Status = status; } }

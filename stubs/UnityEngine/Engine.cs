@@ -100,12 +100,6 @@ namespace UnityEngine
             Networking.UnityWebRequest.WaitForPending(3000);
         }
 
-        /// <summary>Sends OnApplicationFocus/OnApplicationPause to every behaviour, as the player does when the window changes.</summary>
-        public static void SendToAll(string message, params object[] args)
-        {
-            foreach (var b in LiveBehaviours()) Send(b, message, args);
-        }
-
         internal static void Register(GameObject go) => Objects.Add(go);
 
         internal static List<MonoBehaviour> LiveBehaviours()

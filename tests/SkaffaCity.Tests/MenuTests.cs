@@ -130,7 +130,7 @@ public class MenuTests : World
     {
         Client(Running.SharedBackend);
         GameManager.SetPlayerInfo("77", "dora", "onbekend.token.sig");
-        Engine.SendToAll("OnApplicationFocus", true);
+        Engine.Send(GameManager.Instance, "OnApplicationFocus", true);
         Until(() => !GameManager.IsPlayerLoggedIn(), what: "logged out");
         Assert.Equal("Guest", GameManager.GetPlayerDisplayName());
         Assert.False(PlayerPrefs.HasKey("AuthToken"));
