@@ -113,7 +113,14 @@ namespace UnityEngine
         }
         static bool Alive(MonoBehaviour b) => !b.destroyed && b.enabled && b.gameObject.activeInHierarchy && !DestroyPending(b.gameObject);
         static bool DestroyPending(GameObject go) => pendingDestroys.Any(p => p.at <= Time.time && (p.obj == go || p.obj == go.transform.root.gameObject));
-        static int ExecutionOrder(Component c) => c.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+        static readonly Dictionary<Type, int> executionOrders = new Dictionary<Type, int>();
+        static int ExecutionOrder(Component c)
+        {
+            var type = c.GetType();
+            if (!executionOrders.TryGetValue(type, out int order))
+                executionOrders[type] = order = type.GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+            return order;
+        }
 
         internal static Component AttachNew(GameObject go, Type type)
         {
