@@ -4,8 +4,6 @@ using Xunit;
 
 public class GameSystemsTests : World
 {
-    static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>();
-    static JObject Profile(string backend, string id) => JObject.Parse(Running.Call("GET", $"{backend}/skaffacity/api/profile.php?player_id={id}"));
 
     [Fact]
     public void J13_economy_changes_the_local_db_profile_and_answers_from_its_cache()

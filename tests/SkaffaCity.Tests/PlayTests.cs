@@ -5,7 +5,6 @@ using Xunit;
 
 public class PlayTests : World
 {
-    static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>();
     static SkaffaTPSController Player() => Active("Player").GetComponent<SkaffaTPSController>();
     static GameObject Target() => Active("TargetPlayer");
     static int TargetHealth() => Target().GetComponent<Health>().CurrentHealth;
@@ -20,8 +19,7 @@ public class PlayTests : World
         Frames(120);
     }
 
-    static long LocalSkaff(string backend, string id)
-        => (long)JObject.Parse(Running.Call("GET", $"{backend}/skaffacity/api/profile.php?player_id={id}"))["skaff"];
+    static long LocalSkaff(string backend, string id) => (long)Profile(backend, id)["skaff"];
 
     [Fact]
     public void J10_player_walks_runs_jumps_aims_opens_settings_and_hotkey_uis_and_picks_up_items()
@@ -245,10 +243,10 @@ public class PlayTests : World
         NetworkManager.Instance.SetServerUrl($"http://127.0.0.1:{FreePort.Tcp()}");
         NetworkManager.Instance.reconnectAttempts = 0;
         Frames(30);
+        ClearLog();
         health.TakeDamage(40, "x");
         Until(() => Log.Contains("[Health] Local DB sync OK"), what: "local fallback");
-        string device = SystemInfo.deviceUniqueIdentifier;
-        Assert.Contains("\"health\":60", Running.Call("GET", $"{backend.Url}/skaffacity/api/profile.php?player_id={device}"));
+        Until(() => (int)Profile(backend.Url, SystemInfo.deviceUniqueIdentifier)["health"] == 60, what: "health in the local DB");
         health.ResetHealth();
         Assert.Equal(100, health.CurrentHealth);
         Until(() => Log.Contains("[Health] Reset local DB sync OK"), what: "reset stored");
