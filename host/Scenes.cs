@@ -144,9 +144,7 @@ public static class Scenes
         spawn2.transform.position = new Vector3(-10, 0, -10);
         scene.playerSpawnPoint = spawn1.transform;
 
-        var ground = Add<BoxCollider>("Ground");
-        ground.center = new Vector3(0, -0.5f, 0);
-        ground.size = new Vector3(400, 1, 400);
+        Ground();
 
         var item = Add<Item>("Item");
         item.transform.position = new Vector3(0, 1, 4);
@@ -273,6 +271,7 @@ public static class Scenes
         Set(demo, "factionDropdown", Add<TMP_Dropdown>("factionDropdown", game));
         Set(demo, "joinFactionButton", Button("joinFactionButton", game, "Word lid"));
         Add<SkaffaNetworkManager>("SkaffaNetworkManager");
+        Ground();
         var player = Obj("Player");
         player.AddComponent<CharacterController>().center = new Vector3(0, 1, 0);
         player.AddComponent<SkaffaTPSController>().enableDevAutoAuth = false;
@@ -310,6 +309,7 @@ public static class Scenes
         test.skaffaNetworkManager = Add<SkaffaCityNetworkManager>("SkaffaCityNetworkManager");
         test.networkSyncManager = Add<NetworkSyncManager>("NetworkSyncManager");
         test.networkSyncManager.playerPrefab = RemotePlayerPrefab();
+        Ground();
         var spawn = Obj("SpawnPoint");
         test.spawnPoints = new[] { spawn.transform };
         var playerPrefab = Prefab("PlayerPrefab");
@@ -338,6 +338,14 @@ public static class Scenes
         Add<PelderaMonoBehaviour>("PelderaMonoBehaviour");
         Set(Add<DatabaseManager>("DatabaseManager"), "BaseUrl", backend.ToString().TrimEnd('/') + "/skaffacity/api/");
         return shared;
+    }
+
+    /// <summary>The floor a CharacterController stands on.</summary>
+    static void Ground()
+    {
+        var ground = Add<BoxCollider>("Ground");
+        ground.center = new Vector3(0, -0.5f, 0);
+        ground.size = new Vector3(400, 1, 400);
     }
 
     static GameObject RemotePlayerPrefab()

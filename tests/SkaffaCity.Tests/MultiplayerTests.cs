@@ -35,7 +35,7 @@ public class MultiplayerTests : World
     }
 
     [Fact]
-    public void J2_J4_client_joins_sees_the_other_move_chats_and_the_full_server_rejects_a_third()
+    public void J2_J4_client_joins_sees_the_other_move_chats_the_full_server_rejects_a_third_and_the_client_leaves()
     {
         using var backend = Running.Backend("GameServer:MaxPlayers=2");
         int port = FreePort.Udp();
@@ -80,8 +80,9 @@ public class MultiplayerTests : World
             Until(() => carl.Find("JOIN_REJECTED") != null, what: "third player rejected");
             Assert.Equal("Server is full", (string)carl.Find("JOIN_REJECTED")["data"]["reason"]);
 
-            bert.Send("PLAYER_LEAVE");
-            Until(() => !client.GetRemotePlayers().ContainsKey("2") && Active("NetworkPlayer_bert_2") == null, what: "bert gone");
+            Assert.DoesNotContain("Received: 0 ", client.GetNetworkStats());
+            client.Disconnect();
+            Until(() => bert.Find("PLAYER_LEFT", p => (string)p["playerId"] == "1") != null, what: "anna's leave at bert");
         }
         finally
         {

@@ -177,7 +177,33 @@ public class NetworkTests : World
     }
 
     [Fact]
-    public void J18_network_demo_screens_log_in_show_the_account_and_fall_back_to_the_local_db()
+    public void City_plays_as_the_menu_login_and_the_dev_login_keeps_its_account_across_restarts()
+    {
+        using var backend = Running.Backend();
+        string name = NewName();
+        Running.Register(backend.Url, name);
+        Client(backend.Url);
+        Do($"type loginUsernameField {name}", "type loginPasswordField geheim1", "click loginButton");
+        Until(() => Text("loginStatusText") == "Login successful!", what: "menu login");
+        string token = NetworkManager.Instance.GetAuthToken();
+        SkaffaCitySceneManager.Instance.LoadGameScene();
+        Until(() => Log.Contains("[PlayerSyncManager] Speler geregistreerd bij server"), what: "synced player registered");
+        Until(() => Find<SkaffaTPSController>()?.GetPlayerId() == GameManager.GetCurrentPlayerId(), what: "the city plays as the menu login");
+        Assert.Equal(token, NetworkManager.Instance.GetAuthToken());
+        Assert.Contains($"\"username\":\"{name}\"", Running.Call("GET", $"{backend.Url}/api/v1/players/{SystemInfo.deviceUniqueIdentifier}"));
+
+        string folder = NewFolder();
+        Engine.Reset(folder);
+        GameManager.ClearPlayerInfo();
+        string dev = City(backend.Url);
+        Engine.Reset(folder);
+        ClearLog();
+        Assert.Equal(dev, City(backend.Url));
+        Assert.Contains("POST /api/v1/auth/register -> 409", backend.Output);
+    }
+
+    [Fact]
+    public void J18_network_demo_screens_log_in_show_the_account_fall_back_to_the_local_db_and_stand_on_the_floor()
     {
         string name = NewName();
         Client(Running.SharedBackend, "NetworkUIDemo");
@@ -192,6 +218,8 @@ public class NetworkTests : World
         Do("choose factionDropdown 2", "click joinFactionButton");
         Until(() => Log.Contains("Lid geworden van factie 2"), what: "joined");
         Until(() => Text("playersText")?.StartsWith("Spelers online: ") == true, what: "players list");
+        Frames(60);
+        Assert.Equal(0f, Active("Player").transform.position.y, 2);
         Do("click logoutButton");
         Assert.NotNull(Active("loginButton"));
 
@@ -218,6 +246,8 @@ public class NetworkTests : World
         Do("click spawnPlayerButton");
         Until(() => Text("statusText")?.StartsWith("Speler geregistreerd: ") == true, what: "spawned and registered");
         Assert.Equal("Spelers online: 0", Text("playerCountText"));
+        Frames(60);
+        Assert.Equal(0f, Active("PlayerPrefab(Clone)").transform.position.y, 2);
         Do("click disconnectButton");
         Assert.Equal("Verbinding verbroken", Text("statusText"));
     }

@@ -183,10 +183,11 @@ public class SkaffaTPSController : MonoBehaviour {
             pitch = euler.x;      // X = verticale kijk
         }
     }
-    private void Start() { if (enableDevAutoAuth) { StartCoroutine(PureJwtAuthAndSyncFlow()); } }
+    private void Start() { if (!string.IsNullOrEmpty(NetworkManager.Instance?.GetAuthToken())) { StartCoroutine(EnsureAuthThenRegisterPlayer()); } else if (enableDevAutoAuth) { StartCoroutine(PureJwtAuthAndSyncFlow()); } }
     private IEnumerator PureJwtAuthAndSyncFlow() {
         // 1. Genereer overal consistente dev credentials
-        string username = string.IsNullOrEmpty(devOverrideUsername) ? "dev_" + Guid.NewGuid().ToString().Substring(0, 8) : devOverrideUsername;
+        string username = string.IsNullOrEmpty(devOverrideUsername) ? ("dev_" + SystemInfo.deviceUniqueIdentifier).Replace('-', '_') : devOverrideUsername;
+        if (username.Length > 24) { username = username.Substring(0, 24); }
         string email = string.IsNullOrEmpty(devOverrideEmail) ? username + "@guest.local" : devOverrideEmail;
         string password = devPassword;
         bool authSuccess = false;

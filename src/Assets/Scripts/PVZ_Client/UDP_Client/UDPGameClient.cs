@@ -219,6 +219,7 @@ public class UDPGameClient : MonoBehaviour
                 yield break;
             }
 
+            packetsReceived++;
             string json = Encoding.UTF8.GetString(result.Buffer);
             HandleIncomingPacket(json);
         }
@@ -531,6 +532,7 @@ public class UDPGameClient : MonoBehaviour
     public void Disconnect()
     {
         LogMessage("Disconnecting van game server...");
+        if (isConnected) SendPacket(new GamePacket { type = "PLAYER_LEAVE", playerId = playerId });
         isConnected = false;
         if (udpClient != null)
         {

@@ -100,7 +100,7 @@ public class PlayerSyncManager : MonoBehaviour
             { "health", healthComponent != null ? healthComponent.CurrentHealth : 100 },
             { "maxHealth", healthComponent != null ? healthComponent.MaxHealth : 100 },
             { "factionId", FactionManager.GetFaction(playerId) },
-            { "username", PlayerPrefs.GetString("Username", "Unnamed Player") }
+            { "username", PlayerPrefs.GetString("SavedUsername", "Unnamed Player") }
         };
         
         // Gebruik NetworkManager om speler te registreren
