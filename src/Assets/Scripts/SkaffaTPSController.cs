@@ -183,7 +183,7 @@ public class SkaffaTPSController : MonoBehaviour {
             pitch = euler.x;      // X = verticale kijk
         }
     }
-    private void Start() { if (!string.IsNullOrEmpty(NetworkManager.Instance?.GetAuthToken())) { StartCoroutine(EnsureAuthThenRegisterPlayer()); } else if (enableDevAutoAuth) { StartCoroutine(PureJwtAuthAndSyncFlow()); } }
+    private void Start() { if (!string.IsNullOrEmpty(NetworkManager.Instance.GetAuthToken())) { StartCoroutine(EnsureAuthThenRegisterPlayer()); } else if (enableDevAutoAuth) { StartCoroutine(PureJwtAuthAndSyncFlow()); } }
     private IEnumerator PureJwtAuthAndSyncFlow() {
         // 1. Genereer overal consistente dev credentials
         string username = string.IsNullOrEmpty(devOverrideUsername) ? ("dev_" + SystemInfo.deviceUniqueIdentifier).Replace('-', '_') : devOverrideUsername;
