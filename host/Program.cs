@@ -33,9 +33,6 @@ switch (mode)
         var backend = new Uri(Arg("--backend", "http://127.0.0.1:8443"));
         string scene = "MainMenu";
         for (int i = 1; i < args.Length; i++) { if (args[i] == "--backend" || args[i] == "--data") i++; else scene = args[i]; }
-        // Unity runs a player from its project folder: the scene files' paths are relative to src/.
-        string project = Scenes.FindProjectFolder();
-        if (project != null) Directory.SetCurrentDirectory(project);
         Scenes.RegisterClientScenes(backend);
         SceneManager.LoadSceneNow(scene);
         ConsoleDevice.Attach(Console.In);

@@ -27,18 +27,6 @@ public static class Scenes
         if (masterUrl != null) relay.masterServerUrl = masterUrl.Contains("/api/") ? masterUrl : masterUrl.TrimEnd('/') + "/api/v1/servers/discover";
     });
 
-    /// <summary>The folder holding Assets/Scenes (src/), found upward from here or from the program.</summary>
-    public static string FindProjectFolder()
-    {
-        foreach (var start in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
-            for (var dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
-            {
-                if (Directory.Exists(Path.Combine(dir.FullName, "Assets", "Scenes"))) return dir.FullName;
-                if (Directory.Exists(Path.Combine(dir.FullName, "src", "Assets", "Scenes"))) return Path.Combine(dir.FullName, "src");
-            }
-        return null;
-    }
-
     // ---------- MainMenu ----------
     static void MainMenu(Uri backend)
     {

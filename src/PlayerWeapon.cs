@@ -145,7 +145,7 @@ public class PlayerWeapon : MonoBehaviour
         // Check for correct faction
         if (!string.IsNullOrEmpty(requiredFaction))
         {
-            string playerFaction = FactionManager.GetPlayerFaction(tpsController.GetPlayerId());
+            string playerFaction = tpsController != null ? FactionManager.GetPlayerFaction(tpsController.GetPlayerId()) : null;
             if (playerFaction != requiredFaction)
             {
                 if (Input.GetMouseButtonDown(0) && audioSource != null && emptySound != null)
@@ -276,7 +276,7 @@ public class PlayerWeapon : MonoBehaviour
             if (Physics.Raycast(ray, out hit, maxRange))
             {
                 // Process hit with per-pellet damage
-                ProcessHit(hit.point, hit.normal, hit.collider, damage / SHOTGUN_PELLETS);
+                ProcessHit(hit.point, hit.normal, hit.collider, damage / SHOTGUN_PELLETS + (i < damage % SHOTGUN_PELLETS ? 1 : 0));
             }
         }
     }
@@ -382,8 +382,8 @@ public class PlayerWeapon : MonoBehaviour
             Vector3 shellForce = shellEjectionPoint.right * SHELL_EJECTION_FORCE + Vector3.up * SHELL_EJECTION_FORCE * 0.5f + Random.insideUnitSphere * 0.5f;
             shellRb.AddForce(shellForce, ForceMode.Impulse);
             shellRb.AddTorque(Random.insideUnitSphere * 10f, ForceMode.Impulse);
-            Destroy(shellInstance, 5f);
         }
+        Destroy(shellInstance, 5f);
     }
     
     private void ShowImpactEffect(Vector3 position, Vector3 normal, bool isHeadshot = false)
@@ -465,7 +465,7 @@ public class PlayerWeapon : MonoBehaviour
         
         while (remainingBurst > 0 && currentAmmo > 0 && canShoot)
         {
-            FireWeapon();
+            TryFireWeapon(); // ook in burst geldt de SKAFF kost per kogel
             remainingBurst--;
             
             if (remainingBurst > 0)

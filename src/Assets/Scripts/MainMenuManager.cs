@@ -72,9 +72,10 @@ public class MainMenuManager : MonoBehaviour
 
     void Start()
     {
+        // Opgeslagen instellingen eerst toepassen, zodat de dropdowns ze tonen
+        LoadSettings();
         InitializeMainMenu();
         SetupUICallbacks();
-        LoadSettings();
     }
 
     void InitializeMainMenu()
@@ -289,7 +290,7 @@ public class MainMenuManager : MonoBehaviour
                     }
                     else
                     {
-                        errorMessage = login.message;
+                        errorMessage = string.IsNullOrEmpty(login.message) ? "Login failed" : login.message;
                     }
                 }
                 catch (System.Exception e)
@@ -393,7 +394,7 @@ public class MainMenuManager : MonoBehaviour
                     }
                     else
                     {
-                        errorMessage = register.message;
+                        errorMessage = string.IsNullOrEmpty(register.message) ? "Registration failed" : register.message;
                     }
                 }
                 catch (System.Exception e)
@@ -537,11 +538,12 @@ public class MainMenuManager : MonoBehaviour
             if (originalText != null)
             {
                 string original = originalText.text;
+                Color originalColor = originalText.color;
                 originalText.text = "Applied!";
                 originalText.color = Color.green;
                 yield return new WaitForSeconds(1f);
                 originalText.text = original;
-                originalText.color = Color.white;
+                originalText.color = originalColor;
             }
         }
     }

@@ -219,6 +219,7 @@ public class MultiplayerTestManager : MonoBehaviour
         }
         
         UpdateStatus("Lokale speler gespawned", Color.green);
+        UpdateUI();
     }
     
     void UpdateUI()

@@ -679,7 +679,8 @@ public class SkaffaTPSController : MonoBehaviour {
     /// Controleer of we op de grond staan met een kleine sphere cast.
     /// </summary>
     private void GroundCheck() {
-        isGrounded = Physics.CheckSphere(transform.position + Vector3.down * 0.1f, OBSTACLE_CHECK_DISTANCE, ~0, QueryTriggerInteraction.Ignore);
+        // De CharacterController weet of hij de grond raakt; een bol over alle lagen raakt ook de eigen collider
+        isGrounded = controller.isGrounded;
         if (isGrounded && velocity.y < 0f) {
             velocity.y = -2f; // Kleine aanzet om grond vast te houden
         }
@@ -781,7 +782,7 @@ public class SkaffaTPSController : MonoBehaviour {
         if (networkManager != null && !string.IsNullOrEmpty(killerId)) {
             // Beloning via server (vereist server-side validatie)
             networkManager.ReceiveReward(killerId, UnityEngine.Random.Range(50, 101), "player_kill", null);
-        } else {
+        } else if (!string.IsNullOrEmpty(killerId)) {
             // Fallback - lokale beloning via Lumoverse
             int rewardAmount = UnityEngine.Random.Range(50, 101);
             EconomyManager.AddSKAFF(killerId, rewardAmount);

@@ -68,7 +68,8 @@ public class FactionSelectionUI : MonoBehaviour
             return;
         }
         
-        // Update locally
+        // Update locally (terug naar de vorige factie als de server weigert)
+        int previousFactionId = currentFactionId;
         currentFactionId = factionId;
         playerController.SetFactionId(factionId);
         UpdateUI();
@@ -84,6 +85,9 @@ public class FactionSelectionUI : MonoBehaviour
                 }
                 else
                 {
+                    currentFactionId = previousFactionId;
+                    playerController.SetFactionId(previousFactionId);
+                    UpdateUI();
                     ShowStatus("Fout bij bijwerken factie", Color.red);
                     Debug.LogError("[FactionUI] Failed to update faction: " + response);
                 }

@@ -24,6 +24,7 @@ public class LoadingScreen : MonoBehaviour
     private CanvasGroup canvasGroup;
     private bool isVisible = false;
     private Coroutine rotationCoroutine;
+    private Coroutine fadeCoroutine;
     
     private void Awake()
     {
@@ -75,6 +76,13 @@ public class LoadingScreen : MonoBehaviour
         if (isVisible == visible && !immediate) return;
         isVisible = visible;
         
+        // Een lopende fade (bijv. een fade-out die het object straks uitzet) maakt plaats voor de nieuwe
+        if (fadeCoroutine != null)
+        {
+            StopCoroutine(fadeCoroutine);
+            fadeCoroutine = null;
+        }
+        
         if (immediate)
         {
             canvasGroup.alpha = visible ? 1f : 0f;
@@ -89,7 +97,7 @@ public class LoadingScreen : MonoBehaviour
                 // Coroutines can only start on an active object
                 gameObject.SetActive(true);
             }
-            StartCoroutine(FadeCoroutine(visible));
+            fadeCoroutine = StartCoroutine(FadeCoroutine(visible));
         }
         
         // Start/stop icon rotation

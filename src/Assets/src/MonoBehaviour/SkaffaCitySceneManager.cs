@@ -230,12 +230,14 @@ public class SkaffaCitySceneManager : MonoBehaviour
             return false;
         }
         
-        // Check if scene exists in file system
+#if UNITY_EDITOR
+        // Check if scene exists in file system (project asset paths only exist in the editor, not in a built player)
         if (!System.IO.File.Exists(sceneRef.scenePath))
         {
             Debug.LogError($"[SkaffaCitySceneManager] Scene file not found: {sceneRef.scenePath}");
             return false;
         }
+#endif
         
         // Check build index
         if (sceneRef.buildIndex < 0 || sceneRef.buildIndex >= SceneManager.sceneCountInBuildSettings)

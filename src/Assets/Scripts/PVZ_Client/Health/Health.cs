@@ -18,6 +18,7 @@ public class Health : MonoBehaviour
     void Awake()
     {
         controller = GetComponent<SkaffaTPSController>();
+        CurrentHealth = MaxHealth; // tot (of als) het profiel niet laadt
         playerId = SystemInfo.deviceUniqueIdentifier;
         networkManager = SkaffaCityNetworkManager.Instance;
     }
