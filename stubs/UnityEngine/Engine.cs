@@ -204,6 +204,7 @@ namespace UnityEngine
 
         internal static void AddInvoke(MonoBehaviour target, string method, float delay, float repeat)
             => invokes.Add(new InvokeEntry { target = target, method = method, next = Time.time + delay, repeat = repeat });
+        internal static void CancelInvoke(MonoBehaviour target, string method) => invokes.RemoveAll(i => i.target == target && i.method == method);
 
         static void RunInvokes()
         {

@@ -177,6 +177,7 @@ namespace UnityEngine
         public void StopAllCoroutines() => Coroutines.StopAll(this);
         public void Invoke(string methodName, float time) => Engine.AddInvoke(this, methodName, time, -1f);
         public void InvokeRepeating(string methodName, float time, float repeatRate) => Engine.AddInvoke(this, methodName, time, repeatRate);
+        public void CancelInvoke(string methodName) => Engine.CancelInvoke(this, methodName);
     }
 
     public class Transform : Component, IEnumerable

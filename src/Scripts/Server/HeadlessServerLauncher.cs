@@ -11,16 +11,18 @@ public class HeadlessServerLauncher : MonoBehaviour
     [SerializeField] private bool loadServerPrefabFromResources = true;
     
     private SkaffaCityServer serverInstance;
+    private static HeadlessServerLauncher instance;
 
     void Awake()
     {
-        // Prevent multiple instances
-        if (FindObjectsOfType<HeadlessServerLauncher>().Length > 1)
+        // Prevent multiple instances (the first one to wake stays)
+        if (instance != null && instance != this)
         {
             Debug.LogWarning("⚠️ Multiple HeadlessServerLauncher instances detected, destroying duplicate");
             Destroy(gameObject);
             return;
         }
+        instance = this;
         
         // Check for headless mode or server arguments
         bool isHeadless = IsHeadlessMode();

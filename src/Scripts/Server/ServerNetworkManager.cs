@@ -75,7 +75,7 @@ public class ServerNetworkManager : MonoBehaviour
         }
         
         // Also try SKAFFA_MASTER_URL as fallback for Linux servers
-        if (string.IsNullOrEmpty(masterServerUrl) || masterServerUrl == "https://panel.example:25566")
+        if (string.IsNullOrEmpty(masterServerUrl) || masterServerUrl == "http://panel.example:25566")
         {
             string skaffaMasterUrl = System.Environment.GetEnvironmentVariable("SKAFFA_MASTER_URL");
             if (!string.IsNullOrEmpty(skaffaMasterUrl))

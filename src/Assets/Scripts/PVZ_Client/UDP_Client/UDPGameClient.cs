@@ -42,7 +42,7 @@ public class UDPGameClient : MonoBehaviour
 
     private int packetsSent = 0;
     private int packetsReceived = 0;
-    private float lastPingTime = 0f;
+    private long lastPingTime = 0;
     private float currentPing = 0f;
 
     public static UDPGameClient Instance
@@ -142,7 +142,14 @@ public class UDPGameClient : MonoBehaviour
 
         // Hostname resolve
         string resolvedHost = ResolveHostname(gameServerAddress);
-        serverEndPoint = new IPEndPoint(IPAddress.Parse(resolvedHost), gameServerPort);
+        if (!IPAddress.TryParse(resolvedHost, out IPAddress serverIp))
+        {
+            LogError("❌ Onbekend server adres: " + gameServerAddress);
+            Disconnect();
+            isConnecting = false;
+            yield break;
+        }
+        serverEndPoint = new IPEndPoint(serverIp, gameServerPort);
 
         StartCoroutine(ReceivePackets());
 
@@ -190,8 +197,10 @@ public class UDPGameClient : MonoBehaviour
         try
         {
             IPAddress[] addresses = Dns.GetHostAddresses(hostname);
-            if (addresses.Length > 0)
-                return addresses[0].ToString();
+            // De UDP socket is IPv4: neem het eerste IPv4 adres
+            IPAddress ipv4 = Array.Find(addresses, a => a.AddressFamily == AddressFamily.InterNetwork);
+            if (ipv4 != null)
+                return ipv4.ToString();
         }
         catch (Exception ex)
         {
@@ -216,7 +225,7 @@ public class UDPGameClient : MonoBehaviour
             catch (Exception ex)
             {
                 LogError("UDP receive error: " + ex.Message);
-                yield break;
+                continue; // één fout stopt de ontvangst niet; na Disconnect is udpClient null
             }
 
             packetsReceived++;
@@ -296,7 +305,7 @@ public class UDPGameClient : MonoBehaviour
         {
             isConnected = true;
             LogMessage($"Verbonden met game server als speler {joinedUsername} ({joinedPlayerId})");
-            OnConnected?.Invoke();
+            // OnConnected volgt in ConnectToServerCoroutine
             return;
         }
 
@@ -577,6 +586,7 @@ public class UDPGameClient : MonoBehaviour
 
     private void OnDestroy()
     {
+        if (_instance != this) return; // een weggegooide dubbele instantie heeft geen verbinding
         Disconnect();
     }
 

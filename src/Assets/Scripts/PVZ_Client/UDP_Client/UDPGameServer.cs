@@ -76,12 +76,26 @@ public class UDPGameServer : MonoBehaviour
             if (udpServer.Available > 0)
             {
                 // let op: synchroon, maar for demo prima
-                byte[] data = udpServer.Receive(ref remoteEP);
-                string json = Encoding.UTF8.GetString(data);
-                HandleMessage(json, remoteEP);
+                try
+                {
+                    byte[] data = udpServer.Receive(ref remoteEP);
+                    string json = Encoding.UTF8.GetString(data);
+                    HandleMessage(json, remoteEP);
+                }
+                catch (SocketException ex)
+                {
+                    // bijv. connection reset van een client die zijn poort sloot: blijf luisteren
+                    Debug.LogError("[UDPGameServer] Fout bij ontvangen: " + ex.Message);
+                }
             }
             yield return null;
         }
+    }
+
+    void OnDestroy()
+    {
+        // Poort vrijgeven, zodat een nieuwe instantie (bijv. na het herladen van de scene) kan binden
+        udpServer?.Close();
     }
 
     void HandleMessage(string msg, IPEndPoint sender)

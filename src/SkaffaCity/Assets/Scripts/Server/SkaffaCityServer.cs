@@ -232,6 +232,14 @@ public class SkaffaCityServer : MonoBehaviour
                         LogMessage($"   Tick Rate: {tickRate} Hz");
                         LogMessage($"   Game Mode: {gameMode}");
                         LogMessage($"   Map: {mapName}");
+                        
+                        // Apply the loaded tick rate to the running server loop
+                        Application.targetFrameRate = Mathf.RoundToInt(tickRate);
+                        if (isRunning)
+                        {
+                            CancelInvoke(nameof(ServerTick));
+                            InvokeRepeating(nameof(ServerTick), 0f, 1f / tickRate);
+                        }
                     }
                     else
                     {
@@ -365,8 +373,7 @@ public class SkaffaCityServer : MonoBehaviour
             
             LogMessage($"✅ UDP Server started on port {serverPort}");
             
-            // Register with master server
-            StartCoroutine(RegisterWithMasterServer());
+            // Registration with the master server follows once the configuration is loaded (LoadConfigFromAPI)
             
             // Start server loop
             InvokeRepeating(nameof(ServerTick), 0f, 1f / tickRate);
@@ -512,6 +519,20 @@ public class SkaffaCityServer : MonoBehaviour
         string playerId = packet.playerId;
         string username = packet.data?["username"]?.ToString() ?? "Unknown";
         
+        // A connected player's id can only be taken over from the endpoint that player joined from
+        if (connectedPlayers.TryGetValue(playerId, out var existing) && existing.clientKey != clientKey)
+        {
+            SendPacket(clientEndPoint, new GamePacket
+            {
+                type = "JOIN_REJECTED",
+                data = new Dictionary<string, object>
+                {
+                    ["reason"] = "Player already connected"
+                }
+            });
+            return;
+        }
+        
         // Create server player
         var serverPlayer = new ServerPlayer
         {
@@ -562,7 +583,7 @@ public class SkaffaCityServer : MonoBehaviour
     void HandlePlayerMove(GamePacket packet, string clientKey)
     {
         string playerId = packet.playerId;
-        if (!connectedPlayers.ContainsKey(playerId))
+        if (!connectedPlayers.ContainsKey(playerId) || connectedPlayers[playerId].clientKey != clientKey)
             return;
             
         var player = connectedPlayers[playerId];
@@ -602,7 +623,7 @@ public class SkaffaCityServer : MonoBehaviour
     void HandlePlayerAction(GamePacket packet, string clientKey)
     {
         string playerId = packet.playerId;
-        if (!connectedPlayers.ContainsKey(playerId))
+        if (!connectedPlayers.ContainsKey(playerId) || connectedPlayers[playerId].clientKey != clientKey)
             return;
             
         var player = connectedPlayers[playerId];
@@ -615,7 +636,7 @@ public class SkaffaCityServer : MonoBehaviour
     void HandleChatMessage(GamePacket packet, string clientKey)
     {
         string playerId = packet.playerId;
-        if (!connectedPlayers.ContainsKey(playerId))
+        if (!connectedPlayers.ContainsKey(playerId) || connectedPlayers[playerId].clientKey != clientKey)
             return;
             
         var player = connectedPlayers[playerId];
@@ -651,7 +672,7 @@ public class SkaffaCityServer : MonoBehaviour
     void HandlePlayerLeave(GamePacket packet, string clientKey)
     {
         string playerId = packet.playerId;
-        if (connectedPlayers.ContainsKey(playerId))
+        if (connectedPlayers.ContainsKey(playerId) && connectedPlayers[playerId].clientKey == clientKey)
         {
             var player = connectedPlayers[playerId];
             connectedPlayers.Remove(playerId);
@@ -817,14 +838,14 @@ public class SkaffaCityServer : MonoBehaviour
             }
         });
         
-        // Close network resources
+        // Close network resources (closing the socket ends the blocking receive, so the thread can be joined)
+        udpServer?.Close();
+        udpServer?.Dispose();
+        
         if (receiveThread != null && receiveThread.IsAlive)
         {
             receiveThread.Join(1000);
         }
-        
-        udpServer?.Close();
-        udpServer?.Dispose();
         
         // Unregister from master server
         StartCoroutine(UnregisterFromMasterServer());
