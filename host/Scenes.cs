@@ -320,7 +320,7 @@ public static class Scenes
         shared.gameManager = Add<GameManager>("GameManager");
         shared.gameManager.serverURL = backend.ToString().TrimEnd('/');
         shared.network = Add<NetworkManager>("NetworkManager");
-        shared.network.serverAddress = "https://" + backend.Host;
+        shared.network.serverAddress = backend.Scheme + "://" + backend.Host;
         shared.network.serverPort = backend.Port;
         shared.udp = Add<UDPGameClient>("UDPGameClient");
         Add<PelderaMonoBehaviour>("PelderaMonoBehaviour");

@@ -87,14 +87,8 @@ public static class EconomyManager
             })
         );
         
-        // Wacht tot check klaar is (tijdelijke blokkade)
-        float startTime = Time.realtimeSinceStartup;
-        while (!checkComplete && Time.realtimeSinceStartup - startTime < 0.5f) {
-            // Blokkeer kort tot resultaat binnen is
-            System.Threading.Thread.Sleep(10);
-        }
-        
-        // Fallback: als de check na 0.5s nog steeds niet klaar is, return false;
+        // Niet wachten: de coroutine loopt pas in een volgend frame verder, dus blokkeren levert niets op.
+        // Fallback: de check is nog niet klaar, return false;
         // de coroutine vult de cache alsnog, zodat een volgende check slaagt
         if (!checkComplete) {
             return false;

@@ -80,24 +80,24 @@ public static class ShopAPI
                     if (apiResponse.success)
                     {
                         var items = JsonConvert.DeserializeObject<List<ShopItem>>(apiResponse.data.ToString());
-                        callback(true, items);
+                        callback?.Invoke(true, items);
                     }
                     else
                     {
                         Debug.LogError($"Shop API error: {apiResponse.message}");
-                        callback(false, null);
+                        callback?.Invoke(false, null);
                     }
                 }
                 catch (Exception e)
                 {
                     Debug.LogError($"Failed to parse shop items: {e.Message}");
-                    callback(false, null);
+                    callback?.Invoke(false, null);
                 }
             }
             else
             {
                 Debug.LogError($"Network error getting shop items: {response}");
-                callback(false, null);
+                callback?.Invoke(false, null);
             }
         });
     }
@@ -208,24 +208,24 @@ public static class ShopAPI
                     if (apiResponse.success)
                     {
                         var transactions = JsonConvert.DeserializeObject<List<ShopTransaction>>(apiResponse.data.ToString());
-                        callback(true, transactions);
+                        callback?.Invoke(true, transactions);
                     }
                     else
                     {
                         Debug.LogError($"Shop API error: {apiResponse.message}");
-                        callback(false, null);
+                        callback?.Invoke(false, null);
                     }
                 }
                 catch (Exception e)
                 {
                     Debug.LogError($"Failed to parse shop history: {e.Message}");
-                    callback(false, null);
+                    callback?.Invoke(false, null);
                 }
             }
             else
             {
                 Debug.LogError($"Network error getting shop history: {response}");
-                callback(false, null);
+                callback?.Invoke(false, null);
             }
         });
     }

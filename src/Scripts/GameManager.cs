@@ -53,6 +53,11 @@ public class GameManager : MonoBehaviour
         {
             PlayerPrefs.SetString("AuthToken", token);
         }
+        else
+        {
+            // Geen token bij deze login: het token van een vorige speler mag niet blijven staan
+            PlayerPrefs.DeleteKey("AuthToken");
+        }
         PlayerPrefs.Save();
         
         // Trigger login event

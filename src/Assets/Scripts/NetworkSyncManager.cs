@@ -220,9 +220,9 @@ public class NetworkSyncManager : MonoBehaviour
             playerObj.transform.position = position;
             playerObj.transform.rotation = Quaternion.Euler(0, rotation.y, 0);
             
-            // Update health
+            // Update health (alleen als de update die meestuurt)
             Health healthComp = playerObj.GetComponent<Health>();
-            if (healthComp != null)
+            if (healthComp != null && playerData.ContainsKey("health"))
             {
                 healthComp.SetHealthFromNetwork((int)health);
             }
@@ -231,7 +231,7 @@ public class NetworkSyncManager : MonoBehaviour
             NetworkPlayer networkPlayer = playerObj.GetComponent<NetworkPlayer>();
             if (networkPlayer != null)
             {
-                networkPlayer.factionId = factionId;
+                if (playerData.ContainsKey("factionId")) networkPlayer.factionId = factionId;
                 networkPlayer.username = username;
             }
         }
@@ -364,6 +364,7 @@ public class NetworkSyncManager : MonoBehaviour
     /// </summary>
     public void StartSyncing()
     {
+        if (!enabled) StartCoroutine(SyncPlayersCoroutine()); // na StopSyncing opnieuw starten
         enabled = true;
         lastSyncTime = 0;
     }
@@ -374,6 +375,8 @@ public class NetworkSyncManager : MonoBehaviour
     public void StopSyncing()
     {
         enabled = false;
+        StopAllCoroutines();
+        UDPGameClient.OnWorldUpdateReceived -= OnWorldUpdateReceived;
         
         // Remove all remote players
         foreach (var playerObj in activePlayers.Values)

@@ -177,13 +177,8 @@ public class ShopManager : MonoBehaviour
     /// <param name="quantity">Aantal om te verkopen</param>
     public void SellItem(int itemId, int quantity)
     {
-        // Find the item to get details
+        // Find the item to get details (an inventory item or one outside the current filter is not in this list)
         ShopAPI.ShopItem item = availableItems.Find(i => i.id == itemId);
-        if (item == null)
-        {
-            Debug.LogError($"[ShopManager] Item {itemId} not found");
-            return;
-        }
 
         ShopAPI.SellItem(itemId, quantity, delegate(bool success, ShopAPI.ShopTransaction transaction)
         {
@@ -197,7 +192,7 @@ public class ShopManager : MonoBehaviour
                 // Add to transaction history
                 transactionHistory.Insert(0, transaction);
                 
-                Debug.Log($"[ShopManager] Sold {quantity}x {item.name} for {transaction.total_amount} SKAFF");
+                Debug.Log($"[ShopManager] Sold {quantity}x {item?.name ?? itemId.ToString()} for {transaction.total_amount} SKAFF");
                 RefreshShopItems(); // Refresh to update stock
             }
             else

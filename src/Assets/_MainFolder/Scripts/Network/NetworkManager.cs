@@ -72,7 +72,7 @@ public class NetworkManager : MonoBehaviour
     [Tooltip("Sta insecure HTTP verbindingen toe voor development (alleen localhost)")]
     public bool allowInsecureConnections = true; // Voor development met HTTPS
     
-    [Tooltip("Automatisch terugvallen naar HTTP als HTTPS faalt")]
+    [Tooltip("Automatisch terugvallen naar HTTP als HTTPS faalt (alleen localhost)")]
     public bool fallbackToHTTP = true;
 
     [Tooltip("Health endpoint pad (zonder apiPrefix tenzij healthUnderApiPrefix true is)")]
@@ -167,7 +167,8 @@ public class NetworkManager : MonoBehaviour
         string primaryUrl = primaryOmitPort ? serverAddress + effectiveHealth : $"{serverAddress}:{serverPort}{effectiveHealth}";
         candidates.Add(primaryUrl);
 
-        if (fallbackToHTTP && serverAddress.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+        // Alleen op localhost: anders zou het token onversleuteld over het netwerk gaan
+        if (fallbackToHTTP && serverAddress.StartsWith("https://", StringComparison.OrdinalIgnoreCase) && Uri.TryCreate(serverAddress, UriKind.Absolute, out Uri primary) && primary.IsLoopback)
         {
             bool omitPort = (serverPort == 80);
             string host = serverAddress.Substring("https://".Length);
@@ -224,7 +225,7 @@ public class NetworkManager : MonoBehaviour
                 LogMessage($"Opnieuw verbinden poging {currentReconnectAttempts}/{reconnectAttempts} over {reconnectDelay} seconden...");
                 yield return new WaitForSeconds(reconnectDelay);
                 isTestingConnection = false;
-                StartCoroutine(TestConnection());
+                yield return StartCoroutine(TestConnection());
                 yield break;
             }
         }

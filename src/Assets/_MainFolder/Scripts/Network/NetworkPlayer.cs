@@ -126,6 +126,7 @@ public class NetworkPlayer : MonoBehaviour
         if (factionId != newFactionId)
         {
             factionId = newFactionId;
+            FactionManager.SetFaction(playerId, factionId);
             UpdateFactionVisuals();
         }
     }
@@ -142,7 +143,7 @@ public class NetworkPlayer : MonoBehaviour
         if (healthBar == null) return;
         
         // Update health bar scale/fill
-        float healthPercent = (float)currentHealth / maxHealth;
+        float healthPercent = maxHealth > 0 ? (float)currentHealth / maxHealth : 1f; // onbekend maximum: als vol
         
         // If using a 3D object as a health bar:
         Transform healthFill = healthBar.transform.Find("Fill");

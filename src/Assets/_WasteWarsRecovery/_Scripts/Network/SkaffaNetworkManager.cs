@@ -50,6 +50,7 @@ public class SkaffaNetworkManager : MonoBehaviour
     private Dictionary<string, PlayerData> otherPlayers = new Dictionary<string, PlayerData>();
     private Dictionary<int, FactionData> factions = new Dictionary<int, FactionData>();
     private float lastFactionCacheTime = 0;
+    private Coroutine positionSyncCoroutine;
 
     [System.Serializable]
     public class RegisterRequest
@@ -330,6 +331,8 @@ public class SkaffaNetworkManager : MonoBehaviour
                     AuthResponse authResponse = JsonConvert.DeserializeObject<AuthResponse>(response);
                     if (authResponse.status == "success")
                     {
+                        // Token doorgeven aan de netwerklaag voor beveiligde verzoeken
+                        if (!string.IsNullOrEmpty(authResponse.data.token)) networkManager.SetAuthToken(authResponse.data.token);
                         currentUser = authResponse.data.user;
                         OnUserDataUpdated?.Invoke(currentUser);
                         OnLoginStatusChanged?.Invoke(true);
@@ -373,6 +376,8 @@ public class SkaffaNetworkManager : MonoBehaviour
                     AuthResponse authResponse = JsonConvert.DeserializeObject<AuthResponse>(response);
                     if (authResponse.status == "success")
                     {
+                        // Token doorgeven aan de netwerklaag voor beveiligde verzoeken
+                        if (!string.IsNullOrEmpty(authResponse.data.token)) networkManager.SetAuthToken(authResponse.data.token);
                         currentUser = authResponse.data.user;
                         OnUserDataUpdated?.Invoke(currentUser);
                         OnLoginStatusChanged?.Invoke(true);
@@ -441,6 +446,8 @@ public class SkaffaNetworkManager : MonoBehaviour
     public void Logout()
     {
         currentUser = null;
+        currentPlayerId = "";
+        if (positionSyncCoroutine != null) StopCoroutine(positionSyncCoroutine);
         networkManager.SetAuthToken("");
         OnLoginStatusChanged?.Invoke(false);
         
@@ -501,8 +508,9 @@ public class SkaffaNetworkManager : MonoBehaviour
                         currentPlayerId = playerResponse.data.player.id;
                         player.PlayerId = currentPlayerId;
                         
-                        // Start regelmatige positie updates
-                        StartCoroutine(SyncPlayerPositionRoutine(player));
+                        // Start regelmatige positie updates (een eerdere routine stopt)
+                        if (positionSyncCoroutine != null) StopCoroutine(positionSyncCoroutine);
+                        positionSyncCoroutine = StartCoroutine(SyncPlayerPositionRoutine(player));
                         
                         callback?.Invoke(true, playerResponse.data.player.id);
                     }
