@@ -18,7 +18,9 @@ public class GameSystemsTests : World
         Assert.False(EconomyManager.HasEnoughSKAFF(id, 1));
 
         string fresh = "eco-" + Guid.NewGuid().ToString("N");
+        var clock = System.Diagnostics.Stopwatch.StartNew();
         Assert.False(EconomyManager.HasEnoughSKAFF(fresh, 500));
+        Assert.True(clock.ElapsedMilliseconds < 250, "a cold cache answers at once instead of blocking the frame");
         Until(() => EconomyManager.HasEnoughSKAFF(fresh, 500), what: "answer from the filled cache");
         Assert.False(EconomyManager.HasEnoughSKAFF(fresh, 5000));
 
@@ -64,8 +66,11 @@ public class GameSystemsTests : World
         shop.SellItem(2, 1);
         Until(() => shop.TransactionHistory[0].transaction_type == "sell", what: "sold");
         Until(() => (long)Profile(backend.Url, id)["skaff"] == 925, what: "paid back");
+        ShopAPI.GetShopItems();
+        ShopAPI.GetShopHistory(10);
         shop.LoadTransactionHistory();
-        Until(() => shop.TransactionHistory.Count == 2, what: "history from the server");
+        Until(() => Log.Contains("[ShopManager] Loaded 2 transaction records"), what: "history from the server");
+        Assert.DoesNotContain("Object reference not set", Log);
 
         shop.BuyItem(99);
         Assert.Contains("Item 99 not found", Log);
@@ -73,6 +78,8 @@ public class GameSystemsTests : World
         Assert.Contains("Not enough SKAFF. Need 5000", Log);
         shop.FilterByCategory("armor");
         Until(() => shop.AvailableItems.All(i => i.category == "armor"), what: "armor");
+        shop.SellItem(2, 1);
+        Until(() => shop.TransactionHistory.Count == 3, what: "sold an item outside the filtered list");
         GameManager.SetPlayerProfile(new PlayerProfile { level = 1 });
         shop.BuyItem(4);
         Assert.Contains("Player level 1 too low for item (requires 3)", Log);
@@ -163,6 +170,12 @@ public class GameSystemsTests : World
         Do("click factionButton3");
         Until(() => Text("factionStatusText") == "Factie bijgewerkt: Bandieten", what: "faction selected");
         Assert.Equal(3, Find<SkaffaTPSController>().GetFactionId());
+        NetworkManager.Instance.SetServerUrl($"http://127.0.0.1:{FreePort.Tcp()}");
+        NetworkManager.Instance.reconnectAttempts = 0;
+        Do("click factionButton1");
+        Until(() => Text("factionStatusText") == "Fout bij bijwerken factie", what: "change refused");
+        Assert.Equal(3, Find<SkaffaTPSController>().GetFactionId());
+        Assert.Equal("Huidige Factie: Bandieten", Text("currentFactionText"));
         var ui = war.factionUI.GetComponent<FactionUIController>();
         ui.Hide();
         Assert.False(war.factionUI.activeSelf);

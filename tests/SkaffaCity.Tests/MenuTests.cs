@@ -53,9 +53,14 @@ public class MenuTests : World
         Assert.Equal(1, QualitySettings.GetQualityLevel());
         Assert.Equal((1280, 720, false), (Screen.width, Screen.height, Screen.fullScreen));
 
+        // The engine starts at its own default quality; the saved level is applied and shown, and Apply keeps it.
+        QualitySettings.SetQualityLevel(3);
+        PlayerPrefs.Save();
         Engine.Reset(DataFolder);
         Client(Running.SharedBackend);
         MainMenuManagerIn().ShowOptionsPanel();
+        Do("click applySettingsButton");
+        Assert.Equal(1, PlayerPrefs.GetInt("QualityLevel"));
         Assert.Equal(0.3f, Active("musicVolumeSlider").GetComponent<UnityEngine.UI.Slider>().value, 3);
         Assert.Equal(1, Active("qualityDropdown").GetComponent<TMPro.TMP_Dropdown>().value);
         Assert.Equal(4, Active("resolutionDropdown").GetComponent<TMPro.TMP_Dropdown>().value);
@@ -123,6 +128,16 @@ public class MenuTests : World
         Until(() => go.GetComponent<UnityEngine.UI.CanvasGroup>().alpha == 1f, what: "faded in");
         screen.SetVisibility(false);
         Until(() => !go.activeSelf, what: "faded out");
+
+        // Shown again while a fade-out runs: it stays shown.
+        screen.SetVisibility(true);
+        Until(() => go.GetComponent<UnityEngine.UI.CanvasGroup>().alpha == 1f, what: "shown again");
+        screen.SetVisibility(false);
+        Frames(5);
+        screen.SetVisibility(true);
+        Frames(60);
+        Assert.True(go.activeSelf);
+        Assert.Equal(1f, go.GetComponent<UnityEngine.UI.CanvasGroup>().alpha);
     }
 
     [Fact]

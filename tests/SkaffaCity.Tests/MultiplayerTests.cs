@@ -12,7 +12,7 @@ public class MultiplayerTests : World
     [Fact]
     public void J1_dedicated_server_takes_its_config_registers_heartbeats_times_out_idle_players_and_unregisters()
     {
-        using var backend = Running.Backend("GameServer:MaxPlayers=2");
+        using var backend = Running.Backend("GameServer:MaxPlayers=2", "GameServer:TickRate=10");
         int port = FreePort.Udp();
         using var server = DedicatedServer(backend, port);
         server.WaitForOutput("Max Players: 2");
@@ -25,6 +25,9 @@ public class MultiplayerTests : World
         idle.Send("PLAYER_JOIN", new { username = "idle" });
         server.WaitForOutput("Player joined: idle");
         server.WaitForOutput("Server Stats - Players: 1/2", 15);
+        // The loop runs at the configured 10 Hz, not the default 30 Hz (150 ticks in the first 5 s).
+        int ticks = int.Parse(System.Text.RegularExpressions.Regex.Match(server.Output, @"Tick: (\d+)").Groups[1].Value);
+        Assert.InRange(ticks, 1, 100);
         server.WaitForOutput("Player timed out: idle", 45);
         backend.WaitForOutput("POST /api/v1/servers/heartbeat -> 200", 15);
         backend.WaitForOutput("POST /api/v1/internal/servers/heartbeat -> 200", 15);
@@ -55,10 +58,17 @@ public class MultiplayerTests : World
         string chat = null;
         Action<string, string> onChat = (from, text) => chat = from + ": " + text;
         UDPGameClient.OnChatMessage += onChat;
+        int connects = 0;
+        Action onConnected = () => connects++;
+        UDPGameClient.OnConnected += onConnected;
         try
         {
+            client.ConnectToServer("skaffa.invalid", port);
+            Frames(2);
             client.ConnectToServer("localhost", port);
-            Until(client.IsConnected, what: "connected");
+            Until(client.IsConnected, what: "connected after a host that does not resolve");
+            Frames(5);
+            Assert.Equal(1, connects);
 
             using var bert = new Peer(port, "2");
             bert.Send("PLAYER_JOIN", new { username = "bert" });
@@ -66,6 +76,11 @@ public class MultiplayerTests : World
             bert.Send("PLAYER_MOVE", new { position = new { x = 5, y = 0, z = 3 }, rotation = new { x = 0, y = 90, z = 0 } });
             Until(() => Active("NetworkPlayer_bert_2")?.transform.position == new Vector3(5, 0, 3), what: "bert's object at his position");
             Assert.Equal("bert", client.GetRemotePlayers()["2"].username);
+            var bertView = Active("NetworkPlayer_bert_2").GetComponent<NetworkPlayer>();
+            bertView.UpdateFaction(3);
+            bert.Send("PLAYER_MOVE", new { position = new { x = 5, y = 0, z = 4 }, rotation = new { x = 0, y = 90, z = 0 } });
+            Until(() => bertView.transform.position == new Vector3(5, 0, 4), what: "bert moved again");
+            Assert.Equal(3, bertView.factionId);
 
             client.SendChatMessage("hallo");
             Until(() => bert.Find("CHAT_MESSAGE") != null, what: "chat at bert");
@@ -75,18 +90,33 @@ public class MultiplayerTests : World
             bert.Send("PING", new { timestamp = 1 });
             Until(() => bert.Find("PONG") != null, what: "pong");
 
+            // Another sender with bert's id can neither take his place nor make him leave.
+            using var impostor = new Peer(port, "2");
+            impostor.Send("PLAYER_LEAVE");
+            bert.Send("CHAT_MESSAGE", new { message = "nog hier" });
+            Until(() => chat == "bert: nog hier", what: "bert still in the game");
+
             using var carl = new Peer(port, "3");
             carl.Send("PLAYER_JOIN", new { username = "carl" });
             Until(() => carl.Find("JOIN_REJECTED") != null, what: "third player rejected");
             Assert.Equal("Server is full", (string)carl.Find("JOIN_REJECTED")["data"]["reason"]);
 
             Assert.DoesNotContain("Received: 0 ", client.GetNetworkStats());
+            sync.StopSyncing();
+            Frames(1);
+            bert.Send("PLAYER_MOVE", new { position = new { x = 6, y = 0, z = 3 }, rotation = new { x = 0, y = 90, z = 0 } });
+            Until(() => client.GetRemotePlayers()["2"].position == new Vector3(6, 0, 3), what: "world update after the sync stopped");
+            Frames(2);
+            Assert.Null(Active("NetworkPlayer_bert_2"));
+            sync.StartSyncing();
+            Until(() => Active("NetworkPlayer_bert_2") != null, what: "sync started again");
             client.Disconnect();
             Until(() => bert.Find("PLAYER_LEFT", p => (string)p["playerId"] == "1") != null, what: "anna's leave at bert");
         }
         finally
         {
             UDPGameClient.OnChatMessage -= onChat;
+            UDPGameClient.OnConnected -= onConnected;
             GameManager.ClearPlayerInfo();
         }
     }
@@ -106,6 +136,8 @@ public class MultiplayerTests : World
         string error = null;
         Action<string> onError = e => error = e;
         GameServerManager.OnError += onError;
+        int disconnects = 0;
+        Action onDisconnected = () => disconnects++;
         try
         {
             Frames(2);
@@ -127,14 +159,17 @@ public class MultiplayerTests : World
             ConsoleDevice.Execute("click playButton");
             Until(() => Active("serverListItem(Clone)") != null, what: "menu server list");
             Assert.StartsWith($"SkaffaCity Server #{port} (127.0.0.1:{port}) - ", Active("serverListItem(Clone)").GetComponent<TMPro.TextMeshProUGUI>().text);
+            UDPGameClient.OnDisconnected += onDisconnected;
             ConsoleDevice.Execute("click serverListItem(Clone)");
             Until(() => SceneManager.GetActiveScene().name == "SkaffaCity", what: "city loaded");
+            Frames(2);
+            Assert.Equal(0, disconnects); // the city's own copy of the client goes, the connection stays
 
             UnityEngine.Object.FindObjectOfType<GameServerManager>().LeaveServer();
             Until(() => !UDPGameClient.Instance.IsConnected(), what: "left");
             backend.WaitForOutput("POST /api/v1/gameservers/leave -> 200");
         }
-        finally { GameServerManager.OnError -= onError; GameManager.ClearPlayerInfo(); }
+        finally { GameServerManager.OnError -= onError; UDPGameClient.OnDisconnected -= onDisconnected; GameManager.ClearPlayerInfo(); }
     }
 
     [Fact]

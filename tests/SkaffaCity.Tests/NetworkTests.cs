@@ -84,6 +84,11 @@ public class NetworkTests : World
             nm.Get("/shop/categories", null, (ok, r) => health = ok);
             Until(() => health != null, what: "other backend");
             other.WaitForOutput("GET /api/v1/shop/categories -> 200");
+
+            // A server that is not on this machine gets no plain-HTTP fallback (the token would go out unencrypted).
+            nm.SetServerUrl($"https://skaffa.invalid:{new Uri(other.Url).Port}");
+            Until(() => Log.Contains("Opnieuw verbinden poging 1/5"), what: "https attempt failed");
+            Assert.DoesNotContain("Verbinding testen met http://skaffa.invalid", Log);
         }
         finally { NetworkManager.OnAuthenticationSuccess -= onAuth; }
     }
@@ -93,10 +98,11 @@ public class NetworkTests : World
     {
         var nm = NewNetworkManager($"http://127.0.0.1:{FreePort.Tcp()}", attempts: 2);
         string reply = null;
-        nm.Get("/health", null, (ok, r) => reply = r);
+        bool retriedFirst = false;
+        nm.Get("/health", null, (ok, r) => { reply = r; retriedFirst = Log.Contains("Opnieuw verbinden poging 2/2"); });
         Until(() => reply != null, what: "failure");
         Assert.Equal("Geen verbinding met server", reply);
-        Until(() => Log.Contains("Opnieuw verbinden poging 2/2"), what: "second retry");
+        Assert.True(retriedFirst, "the queued request waits for every reconnect attempt");
         Frames(60);
         Assert.DoesNotContain("poging 3/2", Log);
     }

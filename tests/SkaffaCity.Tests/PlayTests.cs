@@ -39,11 +39,20 @@ public class PlayTests : World
         Frames(1);
         Assert.Null(Active("Item"));
 
+        // A body collider around the player (as Unity's CharacterController is one) gives no second jump in the air.
+        var bodyBox = player.gameObject.AddComponent<BoxCollider>();
+        bodyBox.center = new Vector3(0, 1, 0);
+        bodyBox.size = new Vector3(0.8f, 2, 0.8f);
         Tap(KeyCode.Space);
         Frames(16);
         Assert.True(player.transform.position.y > 0.8f);
+        Tap(KeyCode.Space);
+        float peak = 0;
+        for (int i = 0; i < 60; i++) { Frames(1); peak = Mathf.Max(peak, player.transform.position.y); }
+        Assert.True(peak < 1.7f, $"jumped again in the air, up to {peak}");
         Frames(120);
         Assert.Equal(0f, player.transform.position.y, 3);
+        UnityEngine.Object.Destroy(bodyBox);
 
         var camera = Camera.main.transform;
         Frames(60);
@@ -209,6 +218,12 @@ public class PlayTests : World
         Frames(20);
         Tap(KeyCode.Mouse0);
         Assert.Equal(ammo, weapon.currentAmmo);
+        weapon.firingMode = PlayerWeapon.FiringMode.Burst;
+        Frames(20);
+        Tap(KeyCode.Mouse0);
+        Frames(20);
+        Assert.Equal(ammo, weapon.currentAmmo);
+        weapon.firingMode = PlayerWeapon.FiringMode.SemiAuto;
         string device = SystemInfo.deviceUniqueIdentifier;
         weapon.skaffCost = 10;
         long skaff = LocalSkaff(backend.Url, device);
@@ -250,5 +265,14 @@ public class PlayTests : World
         health.ResetHealth();
         Assert.Equal(100, health.CurrentHealth);
         Until(() => Log.Contains("[Health] Reset local DB sync OK"), what: "reset stored");
+
+        // A player whose profile cannot be loaded starts at full health, not at zero.
+        Set(DatabaseManager.Instance, "BaseUrl", $"http://127.0.0.1:{FreePort.Tcp()}/skaffacity/api/");
+        var other = new GameObject("Speler2");
+        other.SetActive(false);
+        other.AddComponent<SkaffaTPSController>().enabled = false;
+        other.SetActive(true);
+        Until(() => Log.Contains("[Health] Load error"), what: "profile load failed");
+        Assert.Equal(100, other.GetComponent<Health>().CurrentHealth);
     }
 }

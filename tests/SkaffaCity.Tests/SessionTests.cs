@@ -10,6 +10,9 @@ public class SessionTests : World
         GameManager.SetPlayerInfo("42", "piet", "tok.en.sig");
         Assert.Equal("42", PlayerPrefs.GetString("SavedPlayerId"));
         Assert.Equal("tok.en.sig", PlayerPrefs.GetString("AuthToken"));
+        GameManager.SetPlayerInfo("43", "klaas");
+        Assert.False(PlayerPrefs.HasKey("AuthToken"));
+        GameManager.SetPlayerInfo("42", "piet", "tok.en.sig");
 
         // Restart on a copy of this data folder: the saved session comes back through Awake.
         string restart = NewFolder();
