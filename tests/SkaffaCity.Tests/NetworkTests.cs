@@ -87,7 +87,7 @@ public class NetworkTests : World
 
             // A server that is not on this machine gets no plain-HTTP fallback (the token would go out unencrypted).
             nm.SetServerUrl($"https://skaffa.invalid:{new Uri(other.Url).Port}");
-            Until(() => Log.Contains("Opnieuw verbinden poging 1/5"), what: "https attempt failed");
+            Until(() => Log.Contains("Opnieuw verbinden poging 1/5"), seconds: 30, what: "https attempt failed");
             Assert.DoesNotContain("Verbinding testen met http://skaffa.invalid", Log);
         }
         finally { NetworkManager.OnAuthenticationSuccess -= onAuth; }

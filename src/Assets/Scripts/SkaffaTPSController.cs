@@ -676,10 +676,9 @@ public class SkaffaTPSController : MonoBehaviour {
     }
 
     /// <summary>
-    /// Controleer of we op de grond staan met een kleine sphere cast.
+    /// Controleer of we op de grond staan (volgens de CharacterController; een sphere cast over alle lagen raakt ook de eigen collider).
     /// </summary>
     private void GroundCheck() {
-        // De CharacterController weet of hij de grond raakt; een bol over alle lagen raakt ook de eigen collider
         isGrounded = controller.isGrounded;
         if (isGrounded && velocity.y < 0f) {
             velocity.y = -2f; // Kleine aanzet om grond vast te houden
