@@ -146,6 +146,9 @@ public class PlayTests : World
         Target().GetComponent<NetworkPlayer>().UpdatePosition(new Vector3(0, 0, 12), Quaternion.identity, 1);
         Frames(120);
 
+        // The faction change has reached the backend, so no earlier player list can undo it before the shot
+        Until(() => (int)JObject.Parse(Running.Call("GET", $"{backend.Url}/api/v1/players/{me}"))["player"]["factionId"] == 1
+            && FactionManager.AreEnemies("target", me), what: "faction 1 applied");
         Target().GetComponent<Health>().SetHealthFromNetwork(5);
         long before = (long)JObject.Parse(Running.Call("GET", backend.Url + "/api/v1/economy/balance", token: token))["balance"];
         Frames(15);
@@ -203,6 +206,7 @@ public class PlayTests : World
         Target().GetComponent<NetworkPlayer>().UpdatePosition(new Vector3(0, 0, 1), Quaternion.identity, 1);
         Frames(120);
         LookDown(30);
+        Target().GetComponent<Health>().SetHealthFromNetwork(100); // the pistol shots above hit at random; the pellets must not kill
         int health = TargetHealth();
         Tap(KeyCode.Mouse0);
         int lost = health - TargetHealth();
