@@ -313,7 +313,7 @@ public class PlayerWeapon : MonoBehaviour
                 if (tpsController != null)
                     tpsController.ApplyShake(0.2f);
             }
-            else if (Random.value < SHOTGUN_SPREAD)
+            else if (Random.value < 0.1f)
             {
                 // Kleine kans op extra SKAFF voor treffer
                 int bonus = Mathf.Max(1, hitDamage / 10);

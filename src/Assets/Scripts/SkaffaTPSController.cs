@@ -771,9 +771,9 @@ public class SkaffaTPSController : MonoBehaviour {
     public void OnDeath(string killerId) {
         // Update territorium kill tracking indien aanvaller in territorium was
         if (!string.IsNullOrEmpty(killerId) && FactionWarManager.Instance != null) {
-            int killerIdInt = GetPlayerIdFromString(playerId);
-            if (killerIdInt > 0) {
-                FactionWarManager.Instance.RegisterKill(killerIdInt, "combat");
+            int victimIdInt = GetPlayerIdFromString(playerId);
+            if (victimIdInt > 0) {
+                FactionWarManager.Instance.RegisterKill(victimIdInt, "combat");
             }
         }
         

@@ -115,9 +115,9 @@ public class SkaffaCityServer : MonoBehaviour
         if (string.IsNullOrEmpty(serverId))
         {
             // Generate unique server ID using port in the name
-            string envServerId = System.Environment.GetEnvironmentVariable("SERVER_PORT");
-            if (envServerId != null)
-                serverId = $"server-{envServerId}";
+            string envPort = System.Environment.GetEnvironmentVariable("SERVER_PORT");
+            if (envPort != null)
+                serverId = $"server-{envPort}";
             else
                 serverId = $"server-{System.DateTime.Now.Ticks}";
         }
