@@ -66,7 +66,6 @@ public class NetworkSyncManager : MonoBehaviour
         networkManager = SkaffaCityNetworkManager.Instance;
         
         // Get local player
-        networkManager = SkaffaCityNetworkManager.Instance;
         localPlayerId = networkManager.GetCurrentPlayerId();
     }
     

@@ -746,7 +746,7 @@ public class SkaffaTPSController : MonoBehaviour {
     /// Controleer of de speler in een safe-zone is via sphere cast.
     /// </summary>
     public bool IsInSafeZone() {
-        return Physics.CheckSphere(transform.position, safeZoneCheckRadius, (int)safeZoneMask, QueryTriggerInteraction.Collide);
+        return Physics.CheckSphere(transform.position, safeZoneCheckRadius, safeZoneMask, QueryTriggerInteraction.Collide);
     }
 
     /// <summary>

@@ -189,7 +189,7 @@ public class NetworkManager : MonoBehaviour
             }
             yield return webRequest.SendWebRequest();
 
-            long responseCode = (long)webRequest.responseCode;
+            long responseCode = webRequest.responseCode;
             bool statusInRange = treatHttpStatus200to399AsSuccess && responseCode >= 200 && responseCode < 400;
 
             if (webRequest.result == UnityWebRequest.Result.Success || statusInRange)
@@ -418,7 +418,7 @@ public class NetworkManager : MonoBehaviour
         // Verstuur het verzoek
         yield return webRequest.SendWebRequest();
         
-        long responseCode = (long)webRequest.responseCode;
+        long responseCode = webRequest.responseCode;
         bool statusInRange = responseCode >= 200 && responseCode < 400;
         
         // Verwerk het antwoord
