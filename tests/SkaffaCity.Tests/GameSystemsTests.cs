@@ -6,7 +6,7 @@ public class GameSystemsTests : World
 {
 
     [Fact]
-    public void J13_economy_changes_the_local_db_profile_and_answers_from_its_cache()
+    public void Economy_changes_the_local_db_profile_and_answers_from_its_cache()
     {
         string backend = Running.SharedBackend;
         Client(backend, "MainMenu");
@@ -43,7 +43,7 @@ public class GameSystemsTests : World
     }
 
     [Fact]
-    public void J14_shop_opens_filters_buys_sells_and_refuses_by_its_rules()
+    public void Shop_opens_filters_buys_sells_and_refuses_by_its_rules()
     {
         using var backend = Running.Backend();
         string id = City(backend.Url);
@@ -95,7 +95,7 @@ public class GameSystemsTests : World
     }
 
     [Fact]
-    public void J15_mining_starts_one_session_completes_it_for_a_reward_and_polls_the_status()
+    public void Mining_starts_one_session_completes_it_for_a_reward_and_polls_the_status()
     {
         using var backend = Running.Backend();
         string id = City(backend.Url);
@@ -125,7 +125,7 @@ public class GameSystemsTests : World
     }
 
     [Fact]
-    public void J16_factions_follow_membership_rules_wars_kills_and_territory()
+    public void Factions_follow_membership_rules_wars_kills_and_territory()
     {
         using var backend = Running.Backend();
         string id = City(backend.Url);

@@ -19,7 +19,7 @@ public class HostTests : World
     }
 
     [Fact]
-    public void J3_master_mode_answers_the_server_list_and_a_join()
+    public void Master_mode_answers_the_server_list_and_a_join()
     {
         using var backend = Running.Backend();
         new HttpClient().PostAsync(backend.Url + "/api/v1/servers/register", new StringContent(

@@ -7,7 +7,7 @@ public class MenuTests : World
     static string NewName() => "u" + Guid.NewGuid().ToString("N").Substring(0, 8);
 
     [Fact]
-    public void J5_register_checks_then_login_shows_the_welcome_and_a_restart_remembers_it()
+    public void Register_checks_then_login_shows_the_welcome_and_a_restart_remembers_it()
     {
         string name = NewName();
         Client(Running.SharedBackend);
@@ -42,7 +42,7 @@ public class MenuTests : World
     }
 
     [Fact]
-    public void J6_options_are_applied_saved_and_there_again_after_a_restart()
+    public void Options_are_applied_saved_and_there_again_after_a_restart()
     {
         Client(Running.SharedBackend);
         MainMenuManagerIn().ShowOptionsPanel();
@@ -70,7 +70,7 @@ public class MenuTests : World
     static MainMenuManager MainMenuManagerIn() => UnityEngine.Object.FindObjectOfType<MainMenuManager>();
 
     [Fact]
-    public void J8_scene_manager_refuses_the_city_without_login_then_loads_it_and_returns_to_the_menu()
+    public void Scene_manager_refuses_the_city_without_login_then_loads_it_and_returns_to_the_menu()
     {
         Client(Running.SharedBackend);
         var sceneManager = SkaffaCitySceneManager.Instance;
@@ -141,7 +141,7 @@ public class MenuTests : World
     }
 
     [Fact]
-    public void J9_logout_clears_the_session_and_a_token_the_backend_does_not_know_logs_out_on_focus()
+    public void Logout_clears_the_session_and_a_token_the_backend_does_not_know_logs_out_on_focus()
     {
         Client(Running.SharedBackend);
         GameManager.SetPlayerInfo("77", "dora", "onbekend.token.sig");

@@ -10,7 +10,7 @@ public class MultiplayerTests : World
         new Dictionary<string, string> { ["MASTER_SERVER_URL"] = backend.Url, ["SKAFFA_SERVER_PORT"] = port.ToString() });
 
     [Fact]
-    public void J1_dedicated_server_takes_its_config_registers_heartbeats_times_out_idle_players_and_unregisters()
+    public void Dedicated_server_takes_its_config_registers_heartbeats_times_out_idle_players_and_unregisters()
     {
         using var backend = Running.Backend("GameServer:MaxPlayers=2", "GameServer:TickRate=10");
         int port = FreePort.Udp();
@@ -38,7 +38,7 @@ public class MultiplayerTests : World
     }
 
     [Fact]
-    public void J2_J4_client_joins_sees_the_other_move_chats_the_full_server_rejects_a_third_and_the_client_leaves()
+    public void Client_joins_sees_the_other_move_chats_the_full_server_rejects_a_third_and_the_client_leaves()
     {
         using var backend = Running.Backend("GameServer:MaxPlayers=2");
         int port = FreePort.Udp();
@@ -122,7 +122,7 @@ public class MultiplayerTests : World
     }
 
     [Fact]
-    public void J7_login_lists_servers_with_the_token_joins_one_and_loads_the_city()
+    public void Login_lists_servers_with_the_token_joins_one_and_loads_the_city()
     {
         using var backend = Running.Backend();
         int port = FreePort.Udp();

@@ -27,7 +27,7 @@ public class NetworkTests : World
     }
 
     [Fact]
-    public void J17_rest_client_falls_back_to_http_queues_in_order_keeps_the_token_and_reports_errors()
+    public void Rest_client_falls_back_to_http_queues_in_order_keeps_the_token_and_reports_errors()
     {
         var backend = Running.Shared;
         string name = NewName();
@@ -154,7 +154,7 @@ public class NetworkTests : World
     }
 
     [Fact]
-    public void J12_dev_login_syncs_the_player_and_others_become_network_players_that_move_and_leave()
+    public void Dev_login_syncs_the_player_and_others_become_network_players_that_move_and_leave()
     {
         var backend = Running.Shared;
         string other = NewName();
@@ -209,7 +209,7 @@ public class NetworkTests : World
     }
 
     [Fact]
-    public void J18_network_demo_screens_log_in_show_the_account_fall_back_to_the_local_db_and_stand_on_the_floor()
+    public void Network_demo_screens_log_in_show_the_account_fall_back_to_the_local_db_and_stand_on_the_floor()
     {
         string name = NewName();
         Client(Running.SharedBackend, "NetworkUIDemo");

@@ -22,7 +22,7 @@ public class PlayTests : World
     static long LocalSkaff(string backend, string id) => (long)Profile(backend, id)["skaff"];
 
     [Fact]
-    public void J10_player_walks_runs_jumps_aims_opens_settings_and_hotkey_uis_and_picks_up_items()
+    public void Player_walks_runs_jumps_aims_opens_settings_and_hotkey_uis_and_picks_up_items()
     {
         City(Running.SharedBackend);
         var player = Player();
@@ -111,7 +111,7 @@ public class PlayTests : World
     }
 
     [Fact]
-    public void J11_hits_hurt_enemies_by_body_and_head_and_a_kill_rewards_penalises_respawns_and_resets_the_oven()
+    public void Hits_hurt_enemies_by_body_and_head_and_a_kill_rewards_penalises_respawns_and_resets_the_oven()
     {
         var backend = Running.Shared;
         string me = City(backend.Url);

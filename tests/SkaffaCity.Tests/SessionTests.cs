@@ -4,7 +4,7 @@ using Xunit;
 public class SessionTests : World
 {
     [Fact]
-    public void J9_session_is_saved_restored_on_next_start_and_cleared_on_logout()
+    public void Session_is_saved_restored_on_next_start_and_cleared_on_logout()
     {
         new GameObject("GameManager").AddComponent<GameManager>();
         GameManager.SetPlayerInfo("42", "piet", "tok.en.sig");

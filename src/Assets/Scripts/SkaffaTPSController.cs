@@ -404,7 +404,7 @@ public class SkaffaTPSController : MonoBehaviour {
         if (!profileOk) {
             // Als dit faalt kan user ontbreken in DB; forceer af/herregistratie en opnieuw inloggen
             Debug.LogWarning("[TPS][Auth] /auth/me faalt direct na login; probeer user re-registratie en herlogin.");
-            // Stap 4: Registreer altijd (POST /user/register) en login opnieuw
+            // Registreer altijd (POST /user/register) en login opnieuw
             bool regDone = false; bool regOk = false;
             SkaffaCityNetworkManager.Instance.Register(devUser, devEmail, devPass, (ok, resp) => { regOk = ok; regDone = true; });
             while (!regDone) { yield return null; }

@@ -8,7 +8,7 @@ using System.Text;
 using Newtonsoft.Json;
 
 /// <summary>
-/// UDP Game Client voor Skaffa City - VERBETERDE HOSTNAME RESOLVE
+/// UDP Game Client voor Skaffa City
 /// </summary>
 public class UDPGameClient : MonoBehaviour
 {
