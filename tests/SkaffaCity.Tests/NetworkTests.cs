@@ -176,6 +176,8 @@ public class NetworkTests : World
         FactionManager.SetFaction("local-test", 1);
         NetworkSyncManager.Instance.localPlayerId = "local-test";
         Until(() => Remote().usernameText.color == Color.red, what: "enemy in red");
+        Running.Call("POST", backend.Url + "/api/v1/players/attributes", $"{{\"id\":\"{otherId}\",\"factionId\":1}}");
+        Until(() => FactionManager.GetFaction(otherId) == 1, what: "the other's faction change");
 
         Running.Call("POST", backend.Url + "/api/v1/players/position", $"{{\"id\":\"{otherId}\",\"position\":[7,0,2],\"rotation\":[0,0,0]}}");
         Until(() => Vector3.Distance(Remote().transform.position, new Vector3(7, 0, 2)) < 0.05f, what: "moved");

@@ -132,23 +132,32 @@ public class PlayTests : World
         Tap(KeyCode.Mouse0);
         Assert.Equal(65, TargetHealth());
 
+        // Faction 3, then 1 again while the player list fetched after the join of 3 is on its way: the shot right after hurts
+        string list = $"GET {backend.Url}/api/v1/players?exclude=";
+        int Count(string line) => Log.Split(line).Length - 1;
+        int sent = Count("Verzoek verzenden: " + list);
+        Until(() => Count("Verzoek verzenden: " + list) > sent, what: "player list requested");
         Do("click factionButton3");
         Frames(15);
         Tap(KeyCode.Mouse0);
         Assert.Equal(65, TargetHealth());
+        Until(() => Log.Contains("[TPS] Factie bijgewerkt op server: 3"), what: "faction 3 joined");
+        sent = Count("Verzoek verzenden: " + list);
+        int received = Count("Verzoek succesvol: " + list);
+        Until(() => Count("Verzoek verzenden: " + list) > sent, what: "player list requested");
         Do("click factionButton1");
+        Until(() => Count("Verzoek succesvol: " + list) > received, what: "player list received");
+        Tap(KeyCode.Mouse0);
+        Assert.Equal(55, TargetHealth());
         Target().GetComponent<NetworkPlayer>().UpdatePosition(new Vector3(30, 0, 0), Quaternion.identity, 1);
         Frames(60);
         Target().transform.position = new Vector3(30, 0, 0);
         Assert.True(Target().GetComponent<SkaffaTPSController>().IsInSafeZone());
         Target().GetComponent<SkaffaTPSController>().ReceiveDamage(10, me);
-        Assert.Equal(65, TargetHealth());
+        Assert.Equal(55, TargetHealth());
         Target().GetComponent<NetworkPlayer>().UpdatePosition(new Vector3(0, 0, 12), Quaternion.identity, 1);
         Frames(120);
 
-        // The faction change has reached the backend, so no earlier player list can undo it before the shot
-        Until(() => (int)JObject.Parse(Running.Call("GET", $"{backend.Url}/api/v1/players/{me}"))["player"]["factionId"] == 1
-            && FactionManager.AreEnemies("target", me), what: "faction 1 applied");
         Target().GetComponent<Health>().SetHealthFromNetwork(5);
         long before = (long)JObject.Parse(Running.Call("GET", backend.Url + "/api/v1/economy/balance", token: token))["balance"];
         Frames(15);

@@ -183,6 +183,7 @@ public class PlayerSyncManager : MonoBehaviour
             foreach (var playerData in players)
             {
                 string playerId = playerData["id"].ToString();
+                if (playerController != null && playerId == playerController.PlayerId) continue; // de lokale speler onder zijn account-id
                 activePlayerIds.Add(playerId);
                 
                 Vector3 position = DeserializeVector3((Newtonsoft.Json.Linq.JArray)playerData["position"]);
